@@ -1,0 +1,1453 @@
+using CraftyCompress.Common;
+using CraftyCompress.Common.Zip;
+using CraftyCompress.Reader;
+using CraftyCompress.Reader.Zip;
+using Launchie.Exceptions;
+using Launchie.Utils;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
+using System.Threading;
+
+namespace Launchie
+{
+    public sealed partial class Launchie
+    {
+        private static RemoteCertificateValidationCallback _ValidateRemoteCertificate;
+
+        private const string UPDATED_PATCH_FOLDER = "__patch";
+
+        private const string ERROR_FILE = "crafty_error.txt";
+
+        private const string KEY = "YOUR_KEY_HERE";
+
+        private const int UPDATER_ATTRIBUTE_FLAG = unchecked((int)0x80000000);
+
+        private int _Code = -1;
+
+        private int _Timeout = -1;
+
+        private int _RequiredJavaVersion = -2;
+
+        private CraftyResult _aState = new CraftyResult();
+
+        private string _FilesBaseURI;
+
+        private string _CurrentVersion;
+
+        private string _AvailableVersion;
+
+        private string _ReleaseNotes;
+
+        private string _DirectorySeparator;
+
+        private string _CurrentWorkingDirectory;
+
+        private string _FileName;
+
+        private string _Game;
+
+        private string _Backup_Web_Hostname;
+
+        private double _Progress;
+
+        private double _Size = -1;
+
+        private bool _Downloaded;
+
+        private bool _Extracted;
+
+        private bool _isConfig;
+
+        private bool _ForceAdmin;
+
+        private OnDone _DownloadedHandler;
+
+        private OnError _ErrorHandler;
+
+        private OnTimeout _TimeoutHandler;
+
+        private OnProgress _ProgressHandler;
+
+        private WebHeaderCollection _HttpHeaders;
+
+        private int _HttpRequestType;
+
+        public void setOnProgress(OnProgress handler)
+        {
+            this._ProgressHandler = handler;
+        }
+
+        public void setOnDone(OnDone handler)
+        {
+            this._DownloadedHandler = handler;
+        }
+
+        public void setOnTimeout(OnTimeout handler)
+        {
+            this._TimeoutHandler = handler;
+        }
+
+        public void setOnError(OnError handler)
+        {
+            this._ErrorHandler = handler;
+            if (this._RequiredJavaVersion == -2)
+                this._ErrorHandler(new MissingJavaException());
+            else if (this._RequiredJavaVersion == -1)
+                this._ErrorHandler(new InsufficientJavaVersionException());
+        }
+
+        public int Timeout
+        {
+            get
+            {
+                return _Timeout;
+            }
+            set
+            {
+                _Timeout = Math.Max(-1, value);
+            }
+        }
+
+        public double getProgress()
+        {
+            return this._Progress;
+        }
+
+        public void setCurrentVersion(string current_version)
+        {
+            this._CurrentVersion = current_version;
+            this._Extracted = false;
+        }
+
+        public double getSize()
+        {
+            if (this._Size == -1)
+                this.DownloadSize();
+            return this._Size;
+        }
+
+        public string getAvailableVersion()
+        {
+            return this._AvailableVersion;
+        }
+
+        public string getReleaseNotes()
+        {
+            return this._ReleaseNotes;
+        }
+
+        public void setBackupConnectorTest(string hostname)
+        {
+            this._Backup_Web_Hostname = hostname;
+        }
+
+        private string GetMacOSBundlePath()
+        {
+            return (this.isWindows() ? Environment.GetEnvironmentVariable("TEMP") : "/var/tmp/") + _DirectorySeparator + "Crafty" + _DirectorySeparator + _Game + _DirectorySeparator;
+        }
+
+        private void CheckFiles()
+        {
+            try
+            {
+                if (this.isUnix())
+                {
+                    if (this.isArchive())
+                    {
+                        string path = this.GetMacOSBundlePath();
+                        try
+                        {
+                            Directory.Delete(path + UPDATED_PATCH_FOLDER, true);
+                        }
+                        catch (Exception ex)
+                        {
+                        }
+                        try
+                        {
+                            Directory.Delete(path + "updater.app", true);
+                        }
+                        catch (Exception ex)
+                        {
+                        }
+                    }
+                    else
+                    {
+                        DirectoryInfo directoryInfo = new DirectoryInfo("__patch");
+                        if (directoryInfo.Exists)
+                        {
+                            directoryInfo.Delete(true);
+                            while (directoryInfo.Exists)
+                                directoryInfo.Refresh();
+                        }
+                        File.Delete("updater.jar");
+                    }
+                }
+                else
+                {
+                    string str = this.GetMacOSBundlePath();
+                    try
+                    {
+                        Directory.Delete(str + UPDATED_PATCH_FOLDER, true);
+                    }
+                    catch (Exception ex)
+                    {
+                    }
+                    try
+                    {
+                        File.Delete(str + "updater.exe");
+                    }
+                    catch (Exception ex)
+                    {
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+                throw;
+            }
+        }
+
+        private string GetJavaPathUNIX()
+        {
+            string path2 = "";
+            if (File.Exists("/usr/bin/java"))
+                path2 = new FileInfo("/usr/bin/java").FullName;
+            return path2;
+        }
+
+        private void RequiredVersionCheck()
+        {
+            if (this.isUnix() && !this.isArchive())
+            {
+                int num = 0;
+                string str = null;
+                try
+                {
+                    string javaPathUnix = this.GetJavaPathUNIX();
+                    if (javaPathUnix.Length == 0)
+                        throw new Exception();
+                    ProcessStartInfo startInfo = new ProcessStartInfo(javaPathUnix, "-version");
+                    startInfo.RedirectStandardOutput = true;
+                    startInfo.RedirectStandardError = true;
+                    startInfo.UseShellExecute = false;
+                    startInfo.CreateNoWindow = true;
+                    Process process1 = new Process();
+                    process1.StartInfo = startInfo;
+                    Process process2 = process1;
+                    process2.Start();
+                    string input = process2.StandardError.ReadLine();
+                    process2.WaitForExit();
+                    Match match = Regex.Match(input, "\"(.*?)\"");
+                    if (match.Success)
+                    {
+                        str = ((object)match.Groups[1]).ToString();
+                        num = str.CompareTo("1.7") != -1 ? 1 : -1;
+                    }
+                    this._RequiredJavaVersion = num != -1 ? 0 : -1;
+                }
+                catch
+                {
+                    return;
+                }
+            }
+            else
+                this._RequiredJavaVersion = 0;
+        }
+
+        private bool isWindows()
+        {
+            return Environment.OSVersion.Platform != PlatformID.Unix && Environment.OSVersion.Platform != PlatformID.Xbox && Environment.OSVersion.Platform != PlatformID.MacOSX;
+        }
+
+        private bool isUnix()
+        {
+            return Environment.OSVersion.Platform == PlatformID.Unix;
+        }
+
+        private void CopyStream(Stream input, Stream output)
+        {
+            byte[] buffer = new byte[16384];
+            int count;
+            while ((uint)(count = input.Read(buffer, 0, buffer.Length)) > 0U)
+                output.Write(buffer, 0, count);
+        }
+
+        private string GetEntryPath(DirectoryInfo patchDirectory, string filePath)
+        {
+            string basePath = Path.GetFullPath(patchDirectory.FullName).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string fullPath = Path.GetFullPath(basePath + filePath.Replace("/" == _DirectorySeparator ? "\\" : "/", _DirectorySeparator != "/" ? "\\" : "/"));
+            if (!(fullPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(basePath, StringComparison.Ordinal))
+                throw new IOException("Archive entry is outside the target directory: " + filePath);
+            return fullPath;
+        }
+
+        private void handleException(Exception e)
+        {
+            if (e is WebException && ((WebException)e).Status == WebExceptionStatus.Timeout && this._TimeoutHandler != null)
+            {
+                this._TimeoutHandler();
+            }
+            else
+            {
+                string path = this.GetMacOSBundlePath() + "crafty_error.txt";
+                Directory.CreateDirectory(new FileInfo(path).DirectoryName);
+                File.AppendAllText(path, "[" + System.DateTime.Now.ToString() + "] " + (object)e + "\n\n");
+                if (this._ErrorHandler == null)
+                    return;
+                this._ErrorHandler(e);
+            }
+        }
+
+        public Launchie(string url, string currentVersion, string game_name)
+            : this(url, currentVersion, false, false, game_name)
+        {
+        }
+
+        public Launchie(string url, string currentVersion, bool debug, string game_name)
+            : this(url, currentVersion, debug, false, game_name)
+        {
+        }
+
+        public Launchie(string url, string currentVersion, bool debug, bool forceAdmin, string game_name)
+        {
+            _ForceAdmin = forceAdmin;
+            _DirectorySeparator = this.isUnix() ? "/" : "\\";
+            this._Code = -1;
+            this._CurrentVersion = currentVersion;
+            this._Game = game_name;
+            this._CurrentWorkingDirectory = this.GetBinary();
+            this._FilesBaseURI = url;
+            this._HttpHeaders = new WebHeaderCollection();
+            this._Backup_Web_Hostname = "http://google.com";
+            this.CheckFiles();
+            this.RequiredVersionCheck();
+            if (_ValidateRemoteCertificate == null)
+                _ValidateRemoteCertificate = new RemoteCertificateValidationCallback(Crafty_ValidateRemoteCertificate);
+            ServicePointManager.ServerCertificateValidationCallback = _ValidateRemoteCertificate;
+        }
+
+        private string GetHostAddress(string hostname)
+        {
+            IPHostEntry hostEntry = Dns.GetHostEntry(hostname);
+            if (hostEntry != null && hostEntry.AddressList != null && hostEntry.AddressList.Length != 0)
+            {
+                if (hostEntry.AddressList.Length == 1)
+                    return hostEntry.AddressList[0].ToString();
+                foreach (IPAddress address in hostEntry.AddressList)
+                {
+                    if (address.AddressFamily == AddressFamily.InterNetwork)
+                        return address.ToString();
+                }
+            }
+            return null;
+        }
+
+        private void CheckBack()
+        {
+            if (this._HttpRequestType == 0)
+            {
+                try
+                {
+                    WebRequest webRequest = WebRequest.Create(new Uri(this._Backup_Web_Hostname));
+                    StreamReader streamReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
+                    while (!streamReader.EndOfStream)
+                        streamReader.ReadLine();
+                    streamReader.Close();
+                    this._HttpRequestType = -1;
+                }
+                catch (NotSupportedException ex)
+                {
+                    this._HttpRequestType = 1;
+                }
+            }
+        }
+
+        private string GetBinary()
+        {
+            string str = "";
+            if (this.isArchive())
+            {
+                ProcessStartInfo startInfo = new ProcessStartInfo("/bin/ps", "-o comm -p " + Process.GetCurrentProcess().Id);
+                startInfo.RedirectStandardOutput = true;
+                startInfo.RedirectStandardError = true;
+                startInfo.UseShellExecute = false;
+                startInfo.CreateNoWindow = true;
+                Process process = new Process();
+                process.StartInfo = startInfo;
+                process.Start();
+                process.StandardOutput.ReadLine();
+                str = process.StandardOutput.ReadLine();
+                process.WaitForExit();
+            }
+            else
+            {
+                str = Environment.GetCommandLineArgs()[0];
+                if (this.isUnix())
+                {
+                    Environment.CurrentDirectory = new FileInfo(str).DirectoryName;
+                    str = new FileInfo(str).Name;
+                }
+            }
+            return str;
+        }
+        
+        public void Check(CraftyDelegate callback)
+        {
+            this.Check(callback, false, false);
+        }
+
+        public void Check(CraftyDelegate callback, bool async)
+        {
+            this.Check(callback, async, false);
+        }
+
+        public void Check(CraftyDelegate callback, bool async, bool background)
+        {
+            if (async)
+            {
+                Thread thread = new Thread(new ParameterizedThreadStart(this.CheckBinary));
+
+                thread.IsBackground = background;
+			
+                thread.Start(callback);
+            }
+            else
+                this.CheckBinary(callback);
+        }
+
+        public int Check()
+        {
+            return this.Check(false, false);
+        }
+
+        public int Check(bool async, bool background)
+        {
+            if (async)
+            {
+                Thread thread = new Thread(new ThreadStart(this.CheckBinary));
+                thread.IsBackground = background;
+                thread.Start();
+                return 0;
+            }
+            this.CheckBinary();
+            return this._Code;
+        }
+
+        private void CheckBinary()
+        {
+            if (this._Code != -1)
+                return;
+            this._ForceCheckBinary();
+        }
+
+        private void CheckBinary(object callback)
+        {
+            if (this._aState.Code != -2 && this._aState.Code != -1)
+                return;
+            this._ForceCheckBinary(callback);
+        }
+
+        public void ForceCheck(CraftyDelegate callback)
+        {
+            this.ForceCheck(callback, false, false);
+        }
+
+        public void ForceCheck(CraftyDelegate callback, bool async, bool background)
+        {
+            if (async)
+            {
+                Thread thread = new Thread(new ParameterizedThreadStart(this._ForceCheckBinary));
+               
+                thread.IsBackground = background;
+                thread.Start((object)callback);
+            }
+            else
+                this._ForceCheckBinary((object)callback);
+        }
+
+        public int ForceCheck()
+        {
+            return this.ForceCheck(false, false);
+        }
+
+        public int ForceCheck(bool async, bool background)
+        {
+            if (async)
+            {
+                Thread thread = new Thread(new ThreadStart(this._ForceCheckBinary));
+             
+                thread.IsBackground = background;
+                thread.Start();
+                return 0;
+            }
+            this._ForceCheckBinary();
+            return this._Code;
+        }
+
+        private void _ForceCheckBinary()
+        {
+            this._Code = 0;
+            try
+            {
+                try
+                {
+                    this.CheckBack();
+                    if (this._HttpRequestType == 1)
+                    {
+                        HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/versions.txt");
+                        request.Headers = this._HttpHeaders;
+                        request.Timeout = this._Timeout;
+                        StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
+                        string end = streamReader.ReadToEnd();
+                        streamReader.Close();
+                        foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
+                        {
+                            if (str1.Length > 0)
+                            {
+                                string[] strArray = str1.Split(new char[2] { ' ', '\t' });
+                                if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
+                                {
+                                    this._AvailableVersion = strArray[1];
+                                    this._Code = 1;
+                                    this._isConfig = false;
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(this._FilesBaseURI + "/versions.txt");
+                        httpWebRequest.Headers = this._HttpHeaders;
+                        httpWebRequest.Timeout = this._Timeout;
+                        WebResponse response = httpWebRequest.GetResponse();
+                        StreamReader streamReader = new StreamReader(response.GetResponseStream());
+                        string end = streamReader.ReadToEnd();
+                        streamReader.Close();
+                        response.Close();
+                        foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
+                        {
+                            if (str1.Length > 0)
+                            {
+                                string[] strArray = str1.Split(new char[2] { ' ', '\t' });
+                                if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
+                                {
+                                    this._AvailableVersion = strArray[1];
+                                    this._Code = 1;
+                                    this._isConfig = false;
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (WebException ex)
+                {
+                    HttpWebResponse response = (HttpWebResponse)ex.Response;
+                    if (response == null)
+                        throw;
+                    if ((int)response.StatusCode == 404)
+                    {
+                        string str;
+                        this.CheckBack();
+                        if (this._HttpRequestType == 1)
+                        {
+                            HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/config.json");
+                            request.Headers = this._HttpHeaders;
+                            request.Timeout = this._Timeout;
+                            StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
+                            str = streamReader.ReadToEnd();
+                            streamReader.Close();
+                        }
+                        else
+                        {
+                            HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(this._FilesBaseURI + "/config.json");
+                            httpWebRequest.Headers = this._HttpHeaders;
+                            httpWebRequest.Timeout = this._Timeout;
+                            StreamReader streamReader = new StreamReader(httpWebRequest.GetResponse().GetResponseStream());
+                            str = streamReader.ReadToEnd();
+                            streamReader.Close();
+                        }
+                        string[] strArray = new ConfigReader(str, this._FilesBaseURI).from(this._CurrentVersion);
+                        if (strArray != null)
+                        {
+                            this._Code = 1;
+                            this._AvailableVersion = strArray[2];
+                            if (strArray[1] == null)
+                            {
+                                this._isConfig = true;
+                                this._FileName = strArray[0];
+                            }
+                        }
+                        else
+                            this._Code = 0;
+                    }
+                }
+                if (this._DownloadedHandler != null)
+                {
+                    OnDone downloadedHandler = this._DownloadedHandler;
+                    this._DownloadedHandler = (OnDone)null;
+                    downloadedHandler();
+                }
+            }
+            catch (ThreadAbortException ex)
+            {
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+                this._Code = -1;
+            }
+        }
+
+        private void _ForceCheckBinary(object callback)
+        {
+            CraftyDelegate craftyDelegate = (CraftyDelegate)callback;
+            this._aState = new CraftyResult();
+            try
+            {
+                try
+                {
+                    this.CheckBack();
+                    if (this._HttpRequestType == 1)
+                    {
+                        HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/versions.txt");
+                        request.Headers = this._HttpHeaders;
+                        request.Timeout = this._Timeout;
+                        StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
+                        string end = streamReader.ReadToEnd();
+                        streamReader.Close();
+                        this._aState.Code = 0;
+                        foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
+                        {
+                            if (str1.Length > 0)
+                            {
+                                string[] strArray = str1.Split(new char[2] { ' ', '\t' });
+                                if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
+                                {
+                                    this._AvailableVersion = strArray[1];
+                                    this._aState.Code = 1;
+                                    this._isConfig = false;
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        WebRequest webRequest = WebRequest.Create(new Uri(this._FilesBaseURI + "/versions.txt"));
+                        webRequest.Headers = this._HttpHeaders;
+                        webRequest.Timeout = this._Timeout;
+                        StreamReader streamReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
+                        string end = streamReader.ReadToEnd();
+                        streamReader.Close();
+                        this._aState.Code = 0;
+                        foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
+                        {
+                            if (str1.Length > 0)
+                            {
+                                string[] strArray = str1.Split(new char[2] { ' ', '\t' });
+                                if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
+                                {
+                                    this._AvailableVersion = strArray[1];
+                                    this._aState.Code = 1;
+                                    this._isConfig = false;
+                                }
+                            }
+                        }
+                    }
+                }
+                catch (WebException ex)
+                {
+                    HttpWebResponse response = (HttpWebResponse)ex.Response;
+                    if (response == null)
+                        throw;
+                    if ((int)response.StatusCode == 404)
+                    {
+                        string str;
+                        this.CheckBack();
+                        if (this._HttpRequestType == 1)
+                        {
+                            HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/config.json");
+                            request.Headers = this._HttpHeaders;
+                            request.Timeout = this._Timeout;
+                            StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
+                            str = streamReader.ReadToEnd();
+                            streamReader.Close();
+                        }
+                        else
+                        {
+                            WebRequest webRequest = WebRequest.Create(new Uri(this._FilesBaseURI + "/config.json"));
+                            webRequest.Headers = this._HttpHeaders;
+                            webRequest.Timeout = this._Timeout;
+                            StreamReader streamReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
+                            str = streamReader.ReadToEnd();
+                            streamReader.Close();
+                        }
+                        string[] strArray = new ConfigReader(str, this._FilesBaseURI).from(this._CurrentVersion);
+                        this._aState.Code = 0;
+                        if (strArray != null)
+                        {
+                            this._aState.Code = 1;
+                            this._AvailableVersion = strArray[2];
+                            if (strArray[1] == null)
+                            {
+                                this._isConfig = true;
+                                this._FileName = strArray[0];
+                            }
+                        }
+                    }
+                }
+                if (craftyDelegate != null)
+                    craftyDelegate(this._aState);
+            }
+            catch (ThreadAbortException ex)
+            {
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+                this._aState.Code = -1;
+                this._aState.Exception = ex;
+                if (craftyDelegate != null)
+                    craftyDelegate(this._aState);
+            }
+        }
+
+        public string DownloadReleaseNotes()
+        {
+            this.DownloadReleaseNotes(false, false);
+            return this._ReleaseNotes;
+        }
+
+        public string DownloadReleaseNotes(bool async, bool background)
+        {
+            if (async)
+            {
+                Thread thread = new Thread(new ThreadStart(this._DownloadReleaseNotes));
+               
+                thread.IsBackground = background;
+                thread.Start();
+                return "";
+            }
+            this._DownloadReleaseNotes();
+            return this._ReleaseNotes;
+        }
+
+        private void _DownloadReleaseNotes()
+        {
+            try
+            {
+                this.CheckBack();
+                if (this._HttpRequestType == 1)
+                {
+                    HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/" + this._CurrentVersion + "_" + this._AvailableVersion + "/release_notes.txt");
+                    request.Headers = this._HttpHeaders;
+                    request.Timeout = this._Timeout;
+                    StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
+                    this._ReleaseNotes = streamReader.ReadToEnd();
+                    streamReader.Close();
+                }
+                else
+                {
+                    WebRequest webRequest = WebRequest.Create(this._FilesBaseURI + "/" + this._CurrentVersion + "_" + this._AvailableVersion + "/release_notes.txt");
+                    webRequest.Headers = this._HttpHeaders;
+                    webRequest.Timeout = this._Timeout;
+                    StreamReader streamReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
+                    this._ReleaseNotes = streamReader.ReadToEnd();
+                    streamReader.Close();
+                }
+                if (this._DownloadedHandler == null)
+                    return;
+                OnDone downloadedHandler = this._DownloadedHandler;
+                this._DownloadedHandler = (OnDone)null;
+                downloadedHandler();
+            }
+            catch (ThreadAbortException ex)
+            {
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+            }
+        }
+
+        public void Download(CraftyDelegate callback)
+        {
+            this.Download(callback, (CraftyDelegate)null, false, false);
+        }
+
+        public void Download(CraftyDelegate callback, bool async)
+        {
+            this.Download(callback, (CraftyDelegate)null, async, false);
+        }
+
+        public void Download(CraftyDelegate callback, bool async, bool background)
+        {
+            this.Download(callback, (CraftyDelegate)null, async, background);
+        }
+
+        public void Download(CraftyDelegate callback, CraftyDelegate progressCallback)
+        {
+            this.Download(callback, progressCallback, false, false);
+        }
+
+        public void Download(CraftyDelegate callback, CraftyDelegate progressCallback, bool async)
+        {
+            this.Download(callback, progressCallback, async, false);
+        }
+
+        public void Download(CraftyDelegate callback, CraftyDelegate progressCallback, bool async, bool background)
+        {
+            object[] objArray = new object[2]
+            {
+                (object) callback,
+                (object) progressCallback
+            };
+            if (!async)
+            {
+                this._Download(objArray);
+            }
+            else
+            {
+                Thread thread = new Thread(new ParameterizedThreadStart(this._Download));
+                thread.IsBackground = background;
+                thread.Start((object)objArray);
+            }
+        }
+
+        public void Download()
+        {
+            this.Download(false, false);
+        }
+
+        public void Download(bool async, bool background)
+        {
+            if (async)
+            {
+                Thread thread = new Thread(new ThreadStart(this._Download));
+                                
+                thread.IsBackground = background;
+                thread.Start();
+            }
+            else
+                this._Download();
+        }
+
+        private void _Download()
+        {
+            try
+            {
+                if (this._Size == -1)
+                    this.DownloadSize();
+                string url;
+                if (this._isConfig)
+                {
+                    url = this._FileName;
+                }
+                else
+                {
+                    url = this._FilesBaseURI + _DirectorySeparator + this._CurrentVersion + "_" + this._AvailableVersion + _DirectorySeparator + "patch.zip";
+                }
+                Stream input = null;
+                this.CheckBack();
+                if (this._HttpRequestType == 1)
+                {
+                    HTTP.Request request = new HTTP.Request(url);
+                    request.Headers = this._HttpHeaders;
+                    request.Timeout = this._Timeout;
+                    input = request.GetResponse().ResponseStream;
+                }
+                else
+                {
+                    WebRequest webRequest = WebRequest.Create(url);
+                    webRequest.Headers = this._HttpHeaders;
+                    webRequest.Timeout = this._Timeout;
+                    input = webRequest.GetResponse().GetResponseStream();
+                }
+                long num = 0;
+                DirectoryInfo directoryInfo1 = new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER);
+                directoryInfo1.Create();
+                directoryInfo1.Attributes |= FileAttributes.Hidden;
+                while (!directoryInfo1.Exists)
+                    directoryInfo1.Refresh();
+                int num2 = 0;
+                DirectoryInfo directoryInfo2;
+                do
+                {
+                    directoryInfo2 = new DirectoryInfo(directoryInfo1.FullName + _DirectorySeparator + (object)num2);
+                    ++num2;
+                }
+                while (directoryInfo2.Exists);
+                directoryInfo2.Create();
+                while (!directoryInfo2.Exists)
+                    directoryInfo2.Refresh();
+                Stream stream = File.Open(directoryInfo2.FullName + _DirectorySeparator + "patch.zip", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                try
+                {
+                    int num3;
+                    byte[] buffer = new byte[16384];
+                    while ((num3 = input.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                       
+                        stream.Write(buffer, 0, num3);
+                        if (_Size > 0)
+                        {
+                            num += num3;
+                            double num4 = Convert.ToDouble(num * 100L);
+                            _Progress = num4 / this._Size;
+                            _ProgressHandler(_Progress);
+                        }
+                    }
+                    stream.Close();
+                }
+                finally
+                {
+                    if (stream != null)
+                        ((IDisposable)stream).Dispose();
+                }
+                input.Close();
+                if (this._Size > 0)
+                {
+                    this._Progress = 100.0;
+                    this._ProgressHandler(this._Progress);
+                }
+                this._Downloaded = true;
+                this._Progress = 0.0;
+                if (this._DownloadedHandler != null)
+                {
+                    OnDone downloadedHandler = this._DownloadedHandler;
+                    this._DownloadedHandler = (OnDone)null;
+                    downloadedHandler();
+                }
+            }
+            catch (ThreadAbortException ex)
+            {
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+            }
+        }
+
+        private void _Download(object parameters)
+        {
+            CraftyDelegate craftyDelegate1 = (CraftyDelegate)((object[])parameters)[0];
+            CraftyDelegate craftyDelegate2 = (CraftyDelegate)((object[])parameters)[1];
+            try
+            {
+                if (this._Size == -1)
+                    this.DownloadSize();
+                string url;
+                if (this._isConfig)
+                {
+                    url = this._FileName;
+                }
+                else
+                {
+                    url = this._FilesBaseURI + _DirectorySeparator + this._CurrentVersion + "_" + this._AvailableVersion + _DirectorySeparator + "patch.zip";
+                }
+                Stream input = (Stream)null;
+                this.CheckBack();
+                if (this._HttpRequestType == 1)
+                {
+                    HTTP.Request request = new HTTP.Request(url);
+                    request.Headers = this._HttpHeaders;
+                    request.Timeout = this._Timeout;
+                    input = request.GetResponse().ResponseStream;
+                }
+                else
+                {
+                    WebRequest webRequest = WebRequest.Create(new Uri(url));
+                    webRequest.Headers = this._HttpHeaders;
+                    webRequest.Timeout = this._Timeout;
+                    input = webRequest.GetResponse().GetResponseStream();
+                }
+                long num = 0;
+                string str=GetMacOSBundlePath() +"__patch";
+                DirectoryInfo directoryInfo1 = new DirectoryInfo(str);
+                if (!directoryInfo1.Exists)
+                {
+                    directoryInfo1.Create();
+                    directoryInfo1.Attributes |= FileAttributes.Hidden;
+                    while (!directoryInfo1.Exists)
+                        directoryInfo1.Refresh();
+                }
+                int num2 = 0;
+                DirectoryInfo directoryInfo2;
+                do
+                {
+                    directoryInfo2 = new DirectoryInfo(directoryInfo1.FullName + _DirectorySeparator + (object)num2);
+                    ++num2;
+                }
+                while (directoryInfo2.Exists);
+                directoryInfo2.Create();
+                while (!directoryInfo2.Exists)
+                    directoryInfo2.Refresh();
+                Stream stream = File.Open(directoryInfo2.FullName + _DirectorySeparator + "patch.zip", FileMode.Create, FileAccess.Write, FileShare.None);
+                try
+                {
+                    int num3;
+                    byte[] buffer = new byte[16384];
+                    while ((num3 = input.Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        stream.Write(buffer, 0, num3);
+                        if (_Size > 0)
+                        {
+                            num += num3;
+                            double num4 = Convert.ToDouble(num * 100L);
+                            _Progress = num4 / this._Size;
+                            if (craftyDelegate2 != null)
+                                craftyDelegate2(new CraftyResult(1));
+                        }
+                    }
+                    stream.Close();
+                }
+                finally
+                {
+                    if (stream != null)
+                        ((IDisposable)stream).Dispose();
+                }
+                input.Close();
+                if (this._Size > 0)
+                {
+                    this._Progress = 100.0;
+                    if (craftyDelegate2 != null)
+                        craftyDelegate2(new CraftyResult(1));
+                }
+                this._Downloaded = true;
+                this._Progress = 0.0;
+                if (craftyDelegate1 != null)
+                    craftyDelegate1(new CraftyResult(1));
+            }
+            catch (ThreadAbortException ex)
+            {
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+                if (craftyDelegate1 == null)
+                    return;
+                craftyDelegate1(new CraftyResult(-1));
+            }
+        }
+
+        public double DownloadSize()
+        {
+            this.DownloadSize(false, false);
+            return this._Size;
+        }
+
+        public double DownloadSize(bool async, bool background)
+        {
+            if (async)
+            {
+                Thread thread = new Thread(new ThreadStart(this._DownloadSize));
+                thread.IsBackground = background;
+				
+                thread.Start();
+                return 0.0;
+            }
+            this._DownloadSize();
+            return this._Size;
+        }
+
+        private void _DownloadSize()
+        {
+            try
+            {
+                string requestUriString;
+                if (this._isConfig)
+                {
+                    requestUriString = this._FileName;
+                }
+                else
+                {
+                    requestUriString = this._FilesBaseURI + _DirectorySeparator + this._CurrentVersion + "_" + this._AvailableVersion + _DirectorySeparator + "patch.zip";
+                }
+                string s = "";
+                this.CheckBack();
+                if (this._HttpRequestType == 1)
+                {
+                    HTTP.Request request = new HTTP.Request(requestUriString);
+                    request.Headers = this._HttpHeaders;
+                    request.Timeout = this._Timeout;
+                    s = request.GetResponse().Headers.Get("Content-Length");
+                }
+                else
+                {
+                    Uri uri = new Uri(requestUriString);
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
+                    httpWebRequest.Timeout = this._Timeout;
+                    httpWebRequest.Headers = this._HttpHeaders;
+                    httpWebRequest.Method = "HEAD";
+                    s = httpWebRequest.GetResponse().Headers.Get("Content-Length");
+                }
+                if (!double.TryParse(s, out _Size))
+                {
+                    this._Size = -1.0;
+                    this._Progress = 100.0;
+                    this._ProgressHandler(_Progress);
+                }
+            }
+            catch (ThreadAbortException ex)
+            {
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+                this._Size = -1.0;
+            }
+        }
+
+
+
+        public void Extract(CraftyDelegate callback)
+        {
+            this.Extract(callback, (CraftyDelegate)null, false, false);
+        }
+
+        public void Extract(CraftyDelegate callback, bool async)
+        {
+            this.Extract(callback, (CraftyDelegate)null, async, false);
+        }
+
+        public void Extract(CraftyDelegate callback, bool async, bool background)
+        {
+            this.Extract(callback, (CraftyDelegate)null, async, background);
+        }
+
+        public void Extract(CraftyDelegate callback, CraftyDelegate progressCallback)
+        {
+            this.Extract(callback, progressCallback, false, false);
+        }
+
+        public void Extract(CraftyDelegate callback, CraftyDelegate progressCallback, bool async)
+        {
+            this.Extract(callback, progressCallback, async, false);
+        }
+
+        public void Extract(CraftyDelegate callback, CraftyDelegate progressCallback, bool async, bool background)
+        {
+            object[] objArray = new object[2]
+            {
+                (object) callback,
+                (object) progressCallback
+            };
+            if (!async)
+            {
+                this._Extract(objArray);
+            }
+            else
+            {
+                Thread thread = new Thread(new ParameterizedThreadStart(this._Extract));
+                
+                thread.IsBackground = background;
+                thread.Start((object)objArray);
+            }
+        }
+
+        public void Extract()
+        {
+            this.Extract(false, false);
+        }
+
+        public void Extract(bool async, bool background)
+        {
+            if (async)
+            {
+                Thread thread = new Thread(new ThreadStart(this._Extract));
+               
+                thread.IsBackground = background;
+                thread.Start();
+            }
+            else
+                this._Extract();
+        }
+
+        private void _Extract()
+        {
+            if (!this._Downloaded || this._Extracted)
+                return;
+            this._Extracted = true;
+            try
+            {
+                int num1 = 0;
+                int num2 = 0;
+                DirectoryInfo patchDirectory = null;
+                foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER).GetDirectories())
+                {
+                    if (new FileInfo(directoryInfo.FullName + _DirectorySeparator + "patch.zip").Exists && (long)directoryInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length == 1L)
+                    {
+                        patchDirectory = directoryInfo;
+                        break;
+                    }
+                }
+                using (FileStream fileStream = File.OpenRead(patchDirectory.FullName + _DirectorySeparator + "patch.zip"))
+                {
+                    using (ZipReader zipReader = ZipReader.Open((Stream)fileStream))
+                    {
+                        while (zipReader.MoveToNextEntry())
+                        {
+                            if (!zipReader.Entry.IsDirectory)
+                                ++num1;
+                        }
+                    }
+                    fileStream.Position = 0L;
+                    using (ZipReader zipReader = ZipReader.Open((Stream)fileStream))
+                    {
+                        while (zipReader.MoveToNextEntry())
+                        {
+                            string filePath = zipReader.Entry.FilePath;
+                            if (!zipReader.Entry.IsDirectory)
+                            {
+                                FileInfo fileInfo = new FileInfo(this.GetEntryPath(patchDirectory, filePath));
+                                System.IO.Directory.CreateDirectory(fileInfo.Directory.FullName);
+                                zipReader.WriteEntryToFile(fileInfo.FullName);
+                                ++num2;
+                                this._Progress = (double)num2 * 100.0 / (double)num1;
+                                this._ProgressHandler(_Progress);
+                            }
+                            else
+                                System.IO.Directory.CreateDirectory(this.GetEntryPath(patchDirectory, filePath));
+                        }
+                    }
+                }
+                new FileInfo(patchDirectory.FullName + _DirectorySeparator + "patch.zip").Delete();
+                this._Progress = 100.0;
+                this._ProgressHandler(_Progress);
+                this._Progress = 0.0;
+                if (this._DownloadedHandler != null)
+                {
+                    OnDone downloadedHandler = this._DownloadedHandler;
+                    this._DownloadedHandler = (OnDone)null;
+                    downloadedHandler();
+                }
+            }
+            catch (ThreadAbortException ex)
+            {
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+            }
+        }
+
+        private void _Extract(object parameters)
+        {
+            CraftyDelegate craftyDelegate1 = (CraftyDelegate)((object[])parameters)[0];
+            CraftyDelegate craftyDelegate2 = (CraftyDelegate)((object[])parameters)[1];
+            if (!this._Downloaded || this._Extracted)
+                return;
+            this._Extracted = true;
+            try
+            {
+                int num1 = 0;
+                int num2 = 0;
+                DirectoryInfo patchDirectory = null;
+                foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER).GetDirectories())
+                {
+                    if (new FileInfo(directoryInfo.FullName + _DirectorySeparator + "patch.zip").Exists && (long)directoryInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length == 1L)
+                    {
+                        patchDirectory = directoryInfo;
+                        break;
+                    }
+                }
+                using (FileStream fileStream = File.OpenRead(patchDirectory.FullName + _DirectorySeparator + "patch.zip"))
+                {
+                    using (ZipReader zipReader = ZipReader.Open((Stream)fileStream))
+                    {
+                        while (zipReader.MoveToNextEntry())
+                        {
+                            if (!zipReader.Entry.IsDirectory)
+                                ++num1;
+                        }
+                    }
+                    fileStream.Position = 0L;
+                    using (ZipReader zipReader = ZipReader.Open((Stream)fileStream))
+                    {
+                        while (zipReader.MoveToNextEntry())
+                        {
+                            string filePath = zipReader.Entry.FilePath;
+                            if (!zipReader.Entry.IsDirectory)
+                            {
+                                FileInfo fileInfo = new FileInfo(this.GetEntryPath(patchDirectory, filePath));
+                                System.IO.Directory.CreateDirectory(fileInfo.Directory.FullName);
+                                zipReader.WriteEntryToFile(fileInfo.FullName);
+                                ++num2;
+                                this._Progress = (double)num2 * 100.0 / (double)num1;
+                                if (craftyDelegate2 != null)
+                                    craftyDelegate2(new CraftyResult(1));
+                            }
+                            else
+                                System.IO.Directory.CreateDirectory(this.GetEntryPath(patchDirectory, filePath));
+                        }
+                    }
+                }
+                new FileInfo(patchDirectory.FullName + _DirectorySeparator + "patch.zip").Delete();
+                this._Progress = 100.0;
+                if (craftyDelegate2 != null)
+                    craftyDelegate2(new CraftyResult(1));
+                this._Progress = 0.0;
+                if (craftyDelegate1 != null)
+                    craftyDelegate1(new CraftyResult(1));
+            }
+            catch (ThreadAbortException ex)
+            {
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+                if (craftyDelegate1 == null)
+                    return;
+                craftyDelegate1(new CraftyResult(-1));
+            }
+        }
+
+        public void Finish()
+        {
+            this.Finish(false, false);
+        }
+
+        public void Finish(bool async, bool background)
+        {
+            if (async)
+            {
+                Thread thread = new Thread(new ThreadStart(this._Finish));
+               
+                thread.IsBackground = background;
+                thread.Start();
+            }
+            else
+                this._Finish();
+        }
+
+        private void _Finish()
+        {
+            try
+            {
+                object[] objArray = new object[5]
+                {
+                    (object) "CraftY",
+                    (object) this._CurrentWorkingDirectory,
+                    (object) Process.GetCurrentProcess().Id,
+                    (object) 1,
+                    (object) (this._ForceAdmin ? 1 : 0)
+                };
+                if (this.isUnix() && this.isArchive())
+                {
+                    string str1 = "Contents/MacOS/updater";
+                 
+                    string path = this.GetMacOSBundlePath();
+
+                    object[] objArray1 = new object[5]
+                        {
+                            (object)"CraftY",
+                            (object)0,
+                            System.Diagnostics.Process.GetCurrentProcess().Id,
+                            (object)('\"'.ToString() + Environment.CurrentDirectory + '\"'.ToString()),
+                            (object)('\"' + _Game + '\"')
+                        };
+
+                    objArray1[1] = (object)
+                        Path.GetFileName(_CurrentWorkingDirectory.Substring(0, _CurrentWorkingDirectory.IndexOf(".app") + 4));
+
+                    Stream manifestResourceStream1 = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_mac");
+
+                    using (ZipReader zip = ZipReader.Open(manifestResourceStream1))
+                        zip.WriteAllToDirectory(GetMacOSBundlePath(), ExtractOptions.ExtractFullPath);
+                    manifestResourceStream1.Close();
+                  
+
+                    string file = path + "updater.app/" + str1;
+              
+                    File.SetAttributes(file, File.GetAttributes(file) | (FileAttributes)UPDATER_ATTRIBUTE_FLAG);
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
+                    startInfo.Arguments = string.Format("{0} {1} {2} {3} {4}", objArray1);
+                    startInfo.WorkingDirectory = Environment.CurrentDirectory;
+                    startInfo.FileName = path + "updater.app/" + str1;
+                    Process.Start(startInfo);
+                }
+                else if (this.isUnix())
+                {
+                    string arguments = string.Format("-jar updater.jar {0} {1} {2} {3}", objArray);
+                    FileStream fileStream = File.Create("updater.jar");
+                    FileInfo fileInfo = new FileInfo("updater.jar");
+                    fileInfo.Attributes = fileInfo.Attributes | FileAttributes.Hidden;
+                    Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater");
+                    this.CopyStream(manifestResourceStream, (Stream)fileStream);
+                    fileStream.Close();
+                    manifestResourceStream.Close();
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
+                    startInfo.Arguments = arguments;
+                    startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    startInfo.WorkingDirectory = Environment.CurrentDirectory;
+                    startInfo.FileName = this.GetJavaPathUNIX();
+                    Process.Start(startInfo);
+                }
+                else
+                {
+                    List<object> objList = new List<object>((IEnumerable<object>)objArray);
+                    objList.Add((object)Environment.CurrentDirectory);
+                    objList.Add((object)this._Game);
+                    string arguments = string.Format("{0} \"{1}\" {2} {3} {4} \"{5}\" {6}", objList.ToArray());
+                    string str = this.GetMacOSBundlePath() + "updater.exe";
+                    FileStream fileStream = File.Create(str);
+                    Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_win");
+                    this.CopyStream(manifestResourceStream, (Stream)fileStream);
+                    fileStream.Close();
+                    manifestResourceStream.Close();
+                    ProcessStartInfo startInfo = new ProcessStartInfo();
+                    startInfo.Arguments = arguments;
+                    startInfo.WindowStyle = ProcessWindowStyle.Hidden;
+                    startInfo.WorkingDirectory = Environment.CurrentDirectory;
+                    startInfo.FileName = str;
+                    if (this._ForceAdmin || Environment.CurrentDirectory.Contains("Program Files"))
+                        startInfo.Verb = "runas";
+                    Process.Start(startInfo);
+                }
+                if (this._DownloadedHandler == null)
+                    return;
+                OnDone downloadedHandler = this._DownloadedHandler;
+                this._DownloadedHandler = (OnDone)null;
+                downloadedHandler();
+            }
+            catch (Exception ex)
+            {
+                this.handleException(ex);
+            }
+        }
+
+        public void AddHttpHeader(string name, string value)
+        {
+            this._HttpHeaders.Add(name, value);
+        }
+
+        public void RemoveHttpHeader(string name)
+        {
+            this._HttpHeaders.Remove(name);
+        }
+
+        public void CleanHttpHeaders()
+        {
+            this._HttpHeaders.Clear();
+        }
+
+        [DllImport("libc")]
+        static private extern int uname(IntPtr buf);
+
+        private static bool Crafty_ValidateRemoteCertificate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors error)
+        {
+            return error == SslPolicyErrors.None;
+        }
+
+    }
+}
