@@ -1,9 +1,9 @@
-using CraftyCompress.Common;
-using CraftyCompress.Common.Zip;
-using CraftyCompress.Reader;
-using CraftyCompress.Reader.Zip;
 using Launchie.Exceptions;
 using Launchie.Utils;
+using SharpCompress.Common;
+using SharpCompress.Common.Zip;
+using SharpCompress.Readers;
+using SharpCompress.Readers.Zip;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -273,6 +273,21 @@ namespace Launchie
         private bool isUnix()
         {
             return Environment.OSVersion.Platform == PlatformID.Unix;
+        }
+
+        private bool isArchive()
+        {
+            if (!this.isUnix())
+                return false;
+            IntPtr buf = Marshal.AllocHGlobal(8192);
+            try
+            {
+                return uname(buf) == 0 && Marshal.PtrToStringAnsi(buf) == "Darwin";
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(buf);
+            }
         }
 
         private void CopyStream(Stream input, Stream output)
@@ -1206,7 +1221,7 @@ namespace Launchie
                     {
                         while (zipReader.MoveToNextEntry())
                         {
-                            string filePath = zipReader.Entry.FilePath;
+                            string filePath = zipReader.Entry.Key;
                             if (!zipReader.Entry.IsDirectory)
                             {
                                 FileInfo fileInfo = new FileInfo(this.GetEntryPath(patchDirectory, filePath));
@@ -1276,7 +1291,7 @@ namespace Launchie
                     {
                         while (zipReader.MoveToNextEntry())
                         {
-                            string filePath = zipReader.Entry.FilePath;
+                            string filePath = zipReader.Entry.Key;
                             if (!zipReader.Entry.IsDirectory)
                             {
                                 FileInfo fileInfo = new FileInfo(this.GetEntryPath(patchDirectory, filePath));
@@ -1363,7 +1378,7 @@ namespace Launchie
                     Stream manifestResourceStream1 = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_mac");
 
                     using (ZipReader zip = ZipReader.Open(manifestResourceStream1))
-                        zip.WriteAllToDirectory(GetMacOSBundlePath(), ExtractOptions.ExtractFullPath);
+                        zip.WriteAllToDirectory(GetMacOSBundlePath(), new ExtractionOptions { ExtractFullPath = true });
                     manifestResourceStream1.Close();
                   
 

@@ -41,6 +41,7 @@ namespace Launchie.HTTP
             try
             {
                 client = new TcpClient();
+                client.Client.ReceiveTimeout = client.Client.SendTimeout = Timeout;
                 client.Connect(uri.Host, uri.Port);
 
                 NetworkStream stream = client.GetStream();
