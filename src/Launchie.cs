@@ -182,7 +182,7 @@ namespace Launchie
                     }
                     else
                     {
-                        DirectoryInfo directoryInfo = new DirectoryInfo("__patch");
+                        DirectoryInfo directoryInfo = new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER);
                         if (directoryInfo.Exists)
                         {
                             directoryInfo.Delete(true);
@@ -1393,7 +1393,7 @@ namespace Launchie
                 }
                 else if (this.isUnix())
                 {
-                    string arguments = string.Format("-jar updater.jar {0} {1} {2} {3}", objArray);
+                    string arguments = string.Format("-jar updater.jar {0} {1} {2} {3} \"", objArray) + this._Game + "\"";
                     FileStream fileStream = File.Create("updater.jar");
                     FileInfo fileInfo = new FileInfo("updater.jar");
                     fileInfo.Attributes = fileInfo.Attributes | FileAttributes.Hidden;
