@@ -130,7 +130,7 @@ namespace Launchie
                     continue;
                 }
 
-                int comp = aver[i].CompareTo(bver[i]);
+                int comp = Math.Sign(bver[i].CompareTo(aver[i]));
                 if (comp != 0)
                     return comp;
             }
@@ -191,9 +191,10 @@ namespace Launchie
                     return '}';
                 else if (json[index] == '\'' || json[index] == '"')
                 {
+                    char quote = json[index];
                     string s = "";
                     index++;
-                    while (json[index] != '\'' && json[index] != '"')
+                    while (json[index] != quote)
                         s += json[index++];
 
                     index++;
@@ -231,6 +232,8 @@ namespace Launchie
                     return ']';
                 else if (json[index] == ',')
                     return ',';
+                else
+                    throw new Exception("Unexpected \"" + json[index] + "\"!");
             }
 
             return null;

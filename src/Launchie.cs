@@ -469,7 +469,11 @@ namespace Launchie
         private void CheckBinary(object callback)
         {
             if (this._aState.Code != -2 && this._aState.Code != -1)
+            {
+                if (callback != null)
+                    ((CraftyDelegate)callback)(this._aState);
                 return;
+            }
             this._ForceCheckBinary(callback);
         }
 
@@ -606,6 +610,8 @@ namespace Launchie
                         else
                             this._Code = 0;
                     }
+                    else
+                        throw;
                 }
                 if (this._DownloadedHandler != null)
                 {
@@ -720,6 +726,8 @@ namespace Launchie
                             }
                         }
                     }
+                    else
+                        throw;
                 }
                 if (craftyDelegate != null)
                     craftyDelegate(this._aState);
@@ -919,7 +927,8 @@ namespace Launchie
                             num += num3;
                             double num4 = Convert.ToDouble(num * 100L);
                             _Progress = num4 / this._Size;
-                            _ProgressHandler(_Progress);
+                            if (this._ProgressHandler != null)
+                                _ProgressHandler(_Progress);
                         }
                     }
                     stream.Close();
@@ -928,12 +937,13 @@ namespace Launchie
                 {
                     if (stream != null)
                         ((IDisposable)stream).Dispose();
+                    input.Close();
                 }
-                input.Close();
                 if (this._Size > 0)
                 {
                     this._Progress = 100.0;
-                    this._ProgressHandler(this._Progress);
+                    if (this._ProgressHandler != null)
+                        this._ProgressHandler(this._Progress);
                 }
                 this._Downloaded = true;
                 this._Progress = 0.0;
@@ -1030,8 +1040,8 @@ namespace Launchie
                 {
                     if (stream != null)
                         ((IDisposable)stream).Dispose();
+                    input.Close();
                 }
-                input.Close();
                 if (this._Size > 0)
                 {
                     this._Progress = 100.0;
@@ -1096,6 +1106,7 @@ namespace Launchie
                     request.Headers = this._HttpHeaders;
                     request.Timeout = this._Timeout;
                     s = request.GetResponse().Headers.Get("Content-Length");
+                    request.Close();
                 }
                 else
                 {
@@ -1104,13 +1115,16 @@ namespace Launchie
                     httpWebRequest.Timeout = this._Timeout;
                     httpWebRequest.Headers = this._HttpHeaders;
                     httpWebRequest.Method = "HEAD";
-                    s = httpWebRequest.GetResponse().Headers.Get("Content-Length");
+                    WebResponse response = httpWebRequest.GetResponse();
+                    s = response.Headers.Get("Content-Length");
+                    response.Close();
                 }
                 if (!double.TryParse(s, out _Size))
                 {
                     this._Size = -1.0;
                     this._Progress = 100.0;
-                    this._ProgressHandler(_Progress);
+                    if (this._ProgressHandler != null)
+                        this._ProgressHandler(_Progress);
                 }
             }
             catch (ThreadAbortException ex)
@@ -1229,7 +1243,8 @@ namespace Launchie
                                 zipReader.WriteEntryToFile(fileInfo.FullName);
                                 ++num2;
                                 this._Progress = (double)num2 * 100.0 / (double)num1;
-                                this._ProgressHandler(_Progress);
+                                if (this._ProgressHandler != null)
+                                    this._ProgressHandler(_Progress);
                             }
                             else
                                 System.IO.Directory.CreateDirectory(this.GetEntryPath(patchDirectory, filePath));
@@ -1238,7 +1253,8 @@ namespace Launchie
                 }
                 new FileInfo(patchDirectory.FullName + _DirectorySeparator + "patch.zip").Delete();
                 this._Progress = 100.0;
-                this._ProgressHandler(_Progress);
+                if (this._ProgressHandler != null)
+                    this._ProgressHandler(_Progress);
                 this._Progress = 0.0;
                 if (this._DownloadedHandler != null)
                 {
@@ -1398,9 +1414,9 @@ namespace Launchie
                     FileInfo fileInfo = new FileInfo("updater.jar");
                     fileInfo.Attributes = fileInfo.Attributes | FileAttributes.Hidden;
                     Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater");
-                    this.CopyStream(manifestResourceStream, (Stream)fileStream);
-                    fileStream.Close();
-                    manifestResourceStream.Close();
+                    using (fileStream)
+                    using (manifestResourceStream)
+                        this.CopyStream(manifestResourceStream, (Stream)fileStream);
                     ProcessStartInfo startInfo = new ProcessStartInfo();
                     startInfo.Arguments = arguments;
                     startInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -1417,9 +1433,9 @@ namespace Launchie
                     string str = this.GetMacOSBundlePath() + "updater.exe";
                     FileStream fileStream = File.Create(str);
                     Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_win");
-                    this.CopyStream(manifestResourceStream, (Stream)fileStream);
-                    fileStream.Close();
-                    manifestResourceStream.Close();
+                    using (fileStream)
+                    using (manifestResourceStream)
+                        this.CopyStream(manifestResourceStream, (Stream)fileStream);
                     ProcessStartInfo startInfo = new ProcessStartInfo();
                     startInfo.Arguments = arguments;
                     startInfo.WindowStyle = ProcessWindowStyle.Hidden;

@@ -38,7 +38,7 @@ namespace Launchie.HTTP
                 {
                     if (lines[0] != line)
                     {
-                        string[] nv = line.Split(new string[] { ": " }, 2,StringSplitOptions.None);
+                        string[] nv = line.Split(new string[] { ":" }, 2,StringSplitOptions.None);
                         Headers.Add(nv[0], nv[1]);
                     }
                 }

@@ -68,13 +68,17 @@ namespace Launchie.Tests
                 + this._Server.Url + "/elsewhere/patch-1.2.zip\" } ] } ] }");
 
             Launchie launchie = this.NewGame("LaunchieConfig");
-            launchie.setOnProgress(p => { });
             Assert.Equal(CraftyResult.YES, launchie.Check());
             Assert.Equal("1.2", launchie.getAvailableVersion());
             launchie.Download();
 
             Assert.Equal(zip, File.ReadAllBytes(GameFolder("LaunchieConfig") + "__patch/0/patch.zip"));
             Assert.Empty(this._Errors);
+
+            this._Server.Write("config.json", "{ \"patches\": [ { \"from\": \"1.0\", \"to\": \"1.1\", \"size\": 124 } ] }");
+            Task<int> check = Task.Run(() => this.NewGame("LaunchieConfig").Check());
+            Assert.True(check.Wait(10000), "the config reader hung on a number");
+            Assert.Equal(CraftyResult.ERROR, check.Result);
         }
 
         [Fact]
@@ -82,11 +86,13 @@ namespace Launchie.Tests
         {
             ConfigReader config = new ConfigReader("{\"patches\": ["
                 + "{\"from\": \"1.0\", \"to\": [\"1.9\", \"1.10\", \"1.2\"]},"
-                + "{\"from\": \"1.10\", \"to\": {\"ver\": \"2.0\", \"url\": \"http://patches/2.0.zip\"}}]}", "http://base");
+                + "{\"from\": \"1.10\", \"to\": {\"ver\": \"2.0\", \"url\": \"http://patches/2.0.zip\"}},"
+                + "{\"from\": \"2.1\", \"to\": [\"2.1a\", \"2.1c\", \"2.1b\"]}]}", "http://base");
 
             Assert.Equal(new[] { "http://base", "1.0_1.10.zip", "1.10" }, config.from("1.0"));
             Assert.Equal(new[] { "http://patches/2.0.zip", null, "2.0" }, config.from("1.10"));
             Assert.Null(config.from("2.0"));
+            Assert.Equal(new[] { "http://base", "2.1_2.1c.zip", "2.1c" }, config.from("2.1"));
         }
 
         [Fact]
@@ -151,10 +157,11 @@ namespace Launchie.Tests
 
             Launchie launchie = this.NewGame("LaunchieCallbacks");
             launchie.ForceCheck(r => codes.Add(r.Code));
+            launchie.Check(r => codes.Add(r.Code));
             launchie.Download(r => codes.Add(r.Code), r => progress.Add(r.Code));
             launchie.Extract(r => codes.Add(r.Code), r => progress.Add(r.Code));
 
-            Assert.Equal(new[] { CraftyResult.YES, CraftyResult.YES, CraftyResult.YES }, codes);
+            Assert.Equal(new[] { CraftyResult.YES, CraftyResult.YES, CraftyResult.YES, CraftyResult.YES }, codes);
             Assert.NotEmpty(progress);
             AssertExtracted("LaunchieCallbacks");
             Assert.Empty(this._Errors);
@@ -214,6 +221,13 @@ namespace Launchie.Tests
             {
                 silent.Stop();
             }
+
+            this._Server.Statuses["versions.txt"] = 500;
+            List<int> codes = new List<int>();
+            Launchie failing = this.NewGame("LaunchieErrors");
+            Assert.Equal(-1, failing.Check());
+            failing.ForceCheck(r => codes.Add(r.Code));
+            Assert.Equal(new[] { CraftyResult.ERROR }, codes);
         }
 
         [Fact]
@@ -224,7 +238,6 @@ namespace Launchie.Tests
 
             Launchie launchie = this.NewGame("LaunchieSockets");
             launchie.setBackupConnectorTest("unsupported://x");
-            launchie.setOnProgress(p => { });
             Assert.Equal(CraftyResult.YES, launchie.Check());
             launchie.Download();
             launchie.Extract();

@@ -23,6 +23,11 @@ namespace Launchie.Tests
 
         public readonly ConcurrentQueue<NameValueCollection> SeenHeaders = new ConcurrentQueue<NameValueCollection>();
 
+        /// <summary>
+        /// Paths that are answered with a status of their own, such as 500, instead of their file.
+        /// </summary>
+        public readonly ConcurrentDictionary<string, int> Statuses = new ConcurrentDictionary<string, int>();
+
         public PatchServer()
         {
             this._Listener.Prefixes.Add(this.Url + "/");
@@ -80,10 +85,12 @@ namespace Launchie.Tests
                 this.SeenHeaders.Enqueue(context.Request.Headers);
                 HttpListenerResponse response = context.Response;
                 response.KeepAlive = false;
-                string file = Path.Combine(this.Root, context.Request.Url.AbsolutePath.TrimStart('/'));
-                if (!File.Exists(file))
+                string path = context.Request.Url.AbsolutePath.TrimStart('/');
+                string file = Path.Combine(this.Root, path);
+                int status;
+                if (this.Statuses.TryGetValue(path, out status) || !File.Exists(file))
                 {
-                    response.StatusCode = Directory.Exists(file) ? 200 : 404;
+                    response.StatusCode = status != 0 ? status : Directory.Exists(file) ? 200 : 404;
                     response.Close();
                     continue;
                 }
