@@ -41,14 +41,11 @@ namespace Launchie
         /// Otherwise null.</returns>
         public string[] from(string version)
         {
-            Dictionary<string, object> vers = null;
-            ArrayList patches = new ArrayList();
-            patches = (ArrayList)config_data["patches"];
+            ArrayList patches = (ArrayList)config_data["patches"];
             object end = version;
 
-            foreach (Dictionary<string, object> ver in patches)
+            foreach (Dictionary<string, object> vers in patches)
             {
-                vers = ver;
                 if (version.Equals(vers["from"]))
                 {
                     ArrayList tos;
@@ -68,8 +65,7 @@ namespace Launchie
                         else
                             to_ver = (string)((Dictionary<string, object>)to)["ver"];
 
-                        int i = compare(to_ver, end);
-                        if(i==-1) 
+                        if (compare(to_ver, end) == -1)
                             end = to;
                     }
                 }

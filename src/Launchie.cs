@@ -169,14 +169,14 @@ namespace Launchie
                         {
                             Directory.Delete(path + UPDATED_PATCH_FOLDER, true);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                         }
                         try
                         {
                             Directory.Delete(path + "updater.app", true);
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                         }
                     }
@@ -199,14 +199,14 @@ namespace Launchie
                     {
                         Directory.Delete(str + UPDATED_PATCH_FOLDER, true);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                     try
                     {
                         File.Delete(str + "updater.exe");
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                     }
                 }
@@ -242,16 +242,15 @@ namespace Launchie
                     startInfo.RedirectStandardError = true;
                     startInfo.UseShellExecute = false;
                     startInfo.CreateNoWindow = true;
-                    Process process1 = new Process();
-                    process1.StartInfo = startInfo;
-                    Process process2 = process1;
-                    process2.Start();
-                    string input = process2.StandardError.ReadLine();
-                    process2.WaitForExit();
+                    Process process = new Process();
+                    process.StartInfo = startInfo;
+                    process.Start();
+                    string input = process.StandardError.ReadLine();
+                    process.WaitForExit();
                     Match match = Regex.Match(input, "\"(.*?)\"");
                     if (match.Success)
                     {
-                        str = ((object)match.Groups[1]).ToString();
+                        str = match.Groups[1].ToString();
                         num = str.CompareTo("1.7") != -1 ? 1 : -1;
                     }
                     this._RequiredJavaVersion = num != -1 ? 0 : -1;
@@ -294,7 +293,7 @@ namespace Launchie
         {
             byte[] buffer = new byte[16384];
             int count;
-            while ((uint)(count = input.Read(buffer, 0, buffer.Length)) > 0U)
+            while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
                 output.Write(buffer, 0, count);
         }
 
@@ -317,7 +316,7 @@ namespace Launchie
             {
                 string path = this.GetMacOSBundlePath() + "crafty_error.txt";
                 Directory.CreateDirectory(new FileInfo(path).DirectoryName);
-                File.AppendAllText(path, "[" + System.DateTime.Now.ToString() + "] " + (object)e + "\n\n");
+                File.AppendAllText(path, "[" + DateTime.Now.ToString() + "] " + e + "\n\n");
                 if (this._ErrorHandler == null)
                     return;
                 this._ErrorHandler(e);
@@ -381,7 +380,7 @@ namespace Launchie
                     streamReader.Close();
                     this._HttpRequestType = -1;
                 }
-                catch (NotSupportedException ex)
+                catch (NotSupportedException)
                 {
                     this._HttpRequestType = 1;
                 }
@@ -489,10 +488,10 @@ namespace Launchie
                 Thread thread = new Thread(new ParameterizedThreadStart(this._ForceCheckBinary));
                
                 thread.IsBackground = background;
-                thread.Start((object)callback);
+                thread.Start(callback);
             }
             else
-                this._ForceCheckBinary((object)callback);
+                this._ForceCheckBinary(callback);
         }
 
         public int ForceCheck()
@@ -616,11 +615,11 @@ namespace Launchie
                 if (this._DownloadedHandler != null)
                 {
                     OnDone downloadedHandler = this._DownloadedHandler;
-                    this._DownloadedHandler = (OnDone)null;
+                    this._DownloadedHandler = null;
                     downloadedHandler();
                 }
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
             }
             catch (Exception ex)
@@ -732,7 +731,7 @@ namespace Launchie
                 if (craftyDelegate != null)
                     craftyDelegate(this._aState);
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
             }
             catch (Exception ex)
@@ -791,10 +790,10 @@ namespace Launchie
                 if (this._DownloadedHandler == null)
                     return;
                 OnDone downloadedHandler = this._DownloadedHandler;
-                this._DownloadedHandler = (OnDone)null;
+                this._DownloadedHandler = null;
                 downloadedHandler();
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
             }
             catch (Exception ex)
@@ -805,17 +804,17 @@ namespace Launchie
 
         public void Download(CraftyDelegate callback)
         {
-            this.Download(callback, (CraftyDelegate)null, false, false);
+            this.Download(callback, null, false, false);
         }
 
         public void Download(CraftyDelegate callback, bool async)
         {
-            this.Download(callback, (CraftyDelegate)null, async, false);
+            this.Download(callback, null, async, false);
         }
 
         public void Download(CraftyDelegate callback, bool async, bool background)
         {
-            this.Download(callback, (CraftyDelegate)null, async, background);
+            this.Download(callback, null, async, background);
         }
 
         public void Download(CraftyDelegate callback, CraftyDelegate progressCallback)
@@ -832,8 +831,8 @@ namespace Launchie
         {
             object[] objArray = new object[2]
             {
-                (object) callback,
-                (object) progressCallback
+                callback,
+                progressCallback
             };
             if (!async)
             {
@@ -843,7 +842,7 @@ namespace Launchie
             {
                 Thread thread = new Thread(new ParameterizedThreadStart(this._Download));
                 thread.IsBackground = background;
-                thread.Start((object)objArray);
+                thread.Start(objArray);
             }
         }
 
@@ -906,7 +905,7 @@ namespace Launchie
                 DirectoryInfo directoryInfo2;
                 do
                 {
-                    directoryInfo2 = new DirectoryInfo(directoryInfo1.FullName + _DirectorySeparator + (object)num2);
+                    directoryInfo2 = new DirectoryInfo(directoryInfo1.FullName + _DirectorySeparator + num2);
                     ++num2;
                 }
                 while (directoryInfo2.Exists);
@@ -925,8 +924,7 @@ namespace Launchie
                         if (_Size > 0)
                         {
                             num += num3;
-                            double num4 = Convert.ToDouble(num * 100L);
-                            _Progress = num4 / this._Size;
+                            _Progress = Convert.ToDouble(num * 100L) / this._Size;
                             if (this._ProgressHandler != null)
                                 _ProgressHandler(_Progress);
                         }
@@ -936,7 +934,7 @@ namespace Launchie
                 finally
                 {
                     if (stream != null)
-                        ((IDisposable)stream).Dispose();
+                        stream.Dispose();
                     input.Close();
                 }
                 if (this._Size > 0)
@@ -950,11 +948,11 @@ namespace Launchie
                 if (this._DownloadedHandler != null)
                 {
                     OnDone downloadedHandler = this._DownloadedHandler;
-                    this._DownloadedHandler = (OnDone)null;
+                    this._DownloadedHandler = null;
                     downloadedHandler();
                 }
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
             }
             catch (Exception ex)
@@ -980,7 +978,7 @@ namespace Launchie
                 {
                     url = this._FilesBaseURI + _DirectorySeparator + this._CurrentVersion + "_" + this._AvailableVersion + _DirectorySeparator + "patch.zip";
                 }
-                Stream input = (Stream)null;
+                Stream input = null;
                 this.CheckBack();
                 if (this._HttpRequestType == 1)
                 {
@@ -997,8 +995,7 @@ namespace Launchie
                     input = webRequest.GetResponse().GetResponseStream();
                 }
                 long num = 0;
-                string str=GetMacOSBundlePath() +"__patch";
-                DirectoryInfo directoryInfo1 = new DirectoryInfo(str);
+                DirectoryInfo directoryInfo1 = new DirectoryInfo(GetMacOSBundlePath() +"__patch");
                 if (!directoryInfo1.Exists)
                 {
                     directoryInfo1.Create();
@@ -1010,7 +1007,7 @@ namespace Launchie
                 DirectoryInfo directoryInfo2;
                 do
                 {
-                    directoryInfo2 = new DirectoryInfo(directoryInfo1.FullName + _DirectorySeparator + (object)num2);
+                    directoryInfo2 = new DirectoryInfo(directoryInfo1.FullName + _DirectorySeparator + num2);
                     ++num2;
                 }
                 while (directoryInfo2.Exists);
@@ -1028,8 +1025,7 @@ namespace Launchie
                         if (_Size > 0)
                         {
                             num += num3;
-                            double num4 = Convert.ToDouble(num * 100L);
-                            _Progress = num4 / this._Size;
+                            _Progress = Convert.ToDouble(num * 100L) / this._Size;
                             if (craftyDelegate2 != null)
                                 craftyDelegate2(new CraftyResult(1));
                         }
@@ -1039,7 +1035,7 @@ namespace Launchie
                 finally
                 {
                     if (stream != null)
-                        ((IDisposable)stream).Dispose();
+                        stream.Dispose();
                     input.Close();
                 }
                 if (this._Size > 0)
@@ -1053,7 +1049,7 @@ namespace Launchie
                 if (craftyDelegate1 != null)
                     craftyDelegate1(new CraftyResult(1));
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
             }
             catch (Exception ex)
@@ -1110,8 +1106,7 @@ namespace Launchie
                 }
                 else
                 {
-                    Uri uri = new Uri(requestUriString);
-                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(uri);
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(new Uri(requestUriString));
                     httpWebRequest.Timeout = this._Timeout;
                     httpWebRequest.Headers = this._HttpHeaders;
                     httpWebRequest.Method = "HEAD";
@@ -1127,7 +1122,7 @@ namespace Launchie
                         this._ProgressHandler(_Progress);
                 }
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
             }
             catch (Exception ex)
@@ -1141,17 +1136,17 @@ namespace Launchie
 
         public void Extract(CraftyDelegate callback)
         {
-            this.Extract(callback, (CraftyDelegate)null, false, false);
+            this.Extract(callback, null, false, false);
         }
 
         public void Extract(CraftyDelegate callback, bool async)
         {
-            this.Extract(callback, (CraftyDelegate)null, async, false);
+            this.Extract(callback, null, async, false);
         }
 
         public void Extract(CraftyDelegate callback, bool async, bool background)
         {
-            this.Extract(callback, (CraftyDelegate)null, async, background);
+            this.Extract(callback, null, async, background);
         }
 
         public void Extract(CraftyDelegate callback, CraftyDelegate progressCallback)
@@ -1168,8 +1163,8 @@ namespace Launchie
         {
             object[] objArray = new object[2]
             {
-                (object) callback,
-                (object) progressCallback
+                callback,
+                progressCallback
             };
             if (!async)
             {
@@ -1180,7 +1175,7 @@ namespace Launchie
                 Thread thread = new Thread(new ParameterizedThreadStart(this._Extract));
                 
                 thread.IsBackground = background;
-                thread.Start((object)objArray);
+                thread.Start(objArray);
             }
         }
 
@@ -1214,7 +1209,7 @@ namespace Launchie
                 DirectoryInfo patchDirectory = null;
                 foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER).GetDirectories())
                 {
-                    if (new FileInfo(directoryInfo.FullName + _DirectorySeparator + "patch.zip").Exists && (long)directoryInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length == 1L)
+                    if (new FileInfo(directoryInfo.FullName + _DirectorySeparator + "patch.zip").Exists && directoryInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length == 1)
                     {
                         patchDirectory = directoryInfo;
                         break;
@@ -1222,7 +1217,7 @@ namespace Launchie
                 }
                 using (FileStream fileStream = File.OpenRead(patchDirectory.FullName + _DirectorySeparator + "patch.zip"))
                 {
-                    using (ZipReader zipReader = ZipReader.Open((Stream)fileStream))
+                    using (ZipReader zipReader = ZipReader.Open(fileStream))
                     {
                         while (zipReader.MoveToNextEntry())
                         {
@@ -1231,7 +1226,7 @@ namespace Launchie
                         }
                     }
                     fileStream.Position = 0L;
-                    using (ZipReader zipReader = ZipReader.Open((Stream)fileStream))
+                    using (ZipReader zipReader = ZipReader.Open(fileStream))
                     {
                         while (zipReader.MoveToNextEntry())
                         {
@@ -1242,7 +1237,7 @@ namespace Launchie
                                 System.IO.Directory.CreateDirectory(fileInfo.Directory.FullName);
                                 zipReader.WriteEntryToFile(fileInfo.FullName);
                                 ++num2;
-                                this._Progress = (double)num2 * 100.0 / (double)num1;
+                                this._Progress = num2 * 100.0 / num1;
                                 if (this._ProgressHandler != null)
                                     this._ProgressHandler(_Progress);
                             }
@@ -1259,11 +1254,11 @@ namespace Launchie
                 if (this._DownloadedHandler != null)
                 {
                     OnDone downloadedHandler = this._DownloadedHandler;
-                    this._DownloadedHandler = (OnDone)null;
+                    this._DownloadedHandler = null;
                     downloadedHandler();
                 }
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
             }
             catch (Exception ex)
@@ -1286,7 +1281,7 @@ namespace Launchie
                 DirectoryInfo patchDirectory = null;
                 foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER).GetDirectories())
                 {
-                    if (new FileInfo(directoryInfo.FullName + _DirectorySeparator + "patch.zip").Exists && (long)directoryInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length == 1L)
+                    if (new FileInfo(directoryInfo.FullName + _DirectorySeparator + "patch.zip").Exists && directoryInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length == 1)
                     {
                         patchDirectory = directoryInfo;
                         break;
@@ -1294,7 +1289,7 @@ namespace Launchie
                 }
                 using (FileStream fileStream = File.OpenRead(patchDirectory.FullName + _DirectorySeparator + "patch.zip"))
                 {
-                    using (ZipReader zipReader = ZipReader.Open((Stream)fileStream))
+                    using (ZipReader zipReader = ZipReader.Open(fileStream))
                     {
                         while (zipReader.MoveToNextEntry())
                         {
@@ -1303,7 +1298,7 @@ namespace Launchie
                         }
                     }
                     fileStream.Position = 0L;
-                    using (ZipReader zipReader = ZipReader.Open((Stream)fileStream))
+                    using (ZipReader zipReader = ZipReader.Open(fileStream))
                     {
                         while (zipReader.MoveToNextEntry())
                         {
@@ -1314,7 +1309,7 @@ namespace Launchie
                                 System.IO.Directory.CreateDirectory(fileInfo.Directory.FullName);
                                 zipReader.WriteEntryToFile(fileInfo.FullName);
                                 ++num2;
-                                this._Progress = (double)num2 * 100.0 / (double)num1;
+                                this._Progress = num2 * 100.0 / num1;
                                 if (craftyDelegate2 != null)
                                     craftyDelegate2(new CraftyResult(1));
                             }
@@ -1331,7 +1326,7 @@ namespace Launchie
                 if (craftyDelegate1 != null)
                     craftyDelegate1(new CraftyResult(1));
             }
-            catch (ThreadAbortException ex)
+            catch (ThreadAbortException)
             {
             }
             catch (Exception ex)
@@ -1367,11 +1362,11 @@ namespace Launchie
             {
                 object[] objArray = new object[5]
                 {
-                    (object) "CraftY",
-                    (object) this._CurrentWorkingDirectory,
-                    (object) Process.GetCurrentProcess().Id,
-                    (object) 1,
-                    (object) (this._ForceAdmin ? 1 : 0)
+                    "CraftY",
+                    this._CurrentWorkingDirectory,
+                    Process.GetCurrentProcess().Id,
+                    1,
+                    this._ForceAdmin ? 1 : 0
                 };
                 if (this.isUnix() && this.isArchive())
                 {
@@ -1381,14 +1376,14 @@ namespace Launchie
 
                     object[] objArray1 = new object[5]
                         {
-                            (object)"CraftY",
-                            (object)0,
-                            System.Diagnostics.Process.GetCurrentProcess().Id,
-                            (object)('\"'.ToString() + Environment.CurrentDirectory + '\"'.ToString()),
-                            (object)('\"' + _Game + '\"')
+                            "CraftY",
+                            0,
+                            Process.GetCurrentProcess().Id,
+                            "\"" + Environment.CurrentDirectory + "\"",
+                            "\"" + _Game + "\""
                         };
 
-                    objArray1[1] = (object)
+                    objArray1[1] =
                         Path.GetFileName(_CurrentWorkingDirectory.Substring(0, _CurrentWorkingDirectory.IndexOf(".app") + 4));
 
                     Stream manifestResourceStream1 = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_mac");
@@ -1416,7 +1411,7 @@ namespace Launchie
                     Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater");
                     using (fileStream)
                     using (manifestResourceStream)
-                        this.CopyStream(manifestResourceStream, (Stream)fileStream);
+                        this.CopyStream(manifestResourceStream, fileStream);
                     ProcessStartInfo startInfo = new ProcessStartInfo();
                     startInfo.Arguments = arguments;
                     startInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -1426,16 +1421,16 @@ namespace Launchie
                 }
                 else
                 {
-                    List<object> objList = new List<object>((IEnumerable<object>)objArray);
-                    objList.Add((object)Environment.CurrentDirectory);
-                    objList.Add((object)this._Game);
+                    List<object> objList = new List<object>(objArray);
+                    objList.Add(Environment.CurrentDirectory);
+                    objList.Add(this._Game);
                     string arguments = string.Format("{0} \"{1}\" {2} {3} {4} \"{5}\" {6}", objList.ToArray());
                     string str = this.GetMacOSBundlePath() + "updater.exe";
                     FileStream fileStream = File.Create(str);
                     Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_win");
                     using (fileStream)
                     using (manifestResourceStream)
-                        this.CopyStream(manifestResourceStream, (Stream)fileStream);
+                        this.CopyStream(manifestResourceStream, fileStream);
                     ProcessStartInfo startInfo = new ProcessStartInfo();
                     startInfo.Arguments = arguments;
                     startInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -1448,7 +1443,7 @@ namespace Launchie
                 if (this._DownloadedHandler == null)
                     return;
                 OnDone downloadedHandler = this._DownloadedHandler;
-                this._DownloadedHandler = (OnDone)null;
+                this._DownloadedHandler = null;
                 downloadedHandler();
             }
             catch (Exception ex)

@@ -55,8 +55,7 @@ namespace Launchie.HTTP
 
                 writer.Write(Encoding.ASCII.GetBytes("\r\n"));
 
-                Response res = new Response(stream);
-                return res;
+                return new Response(stream);
             }
             catch (SocketException e)
             {
