@@ -32,7 +32,7 @@ namespace Launchie
 
         private const int UPDATER_ATTRIBUTE_FLAG = unchecked((int)0x80000000);
 
-        private int _Code = -1;
+        private int _Code = CraftyResult.ERROR;
 
         private int _Timeout = -1;
 
@@ -314,7 +314,7 @@ namespace Launchie
             }
             else
             {
-                string path = this.GetMacOSBundlePath() + "crafty_error.txt";
+                string path = this.GetMacOSBundlePath() + ERROR_FILE;
                 Directory.CreateDirectory(new FileInfo(path).DirectoryName);
                 File.AppendAllText(path, "[" + DateTime.Now.ToString() + "] " + e + "\n\n");
                 if (this._ErrorHandler == null)
@@ -337,7 +337,7 @@ namespace Launchie
         {
             _ForceAdmin = forceAdmin;
             _DirectorySeparator = this.isUnix() ? "/" : "\\";
-            this._Code = -1;
+            this._Code = CraftyResult.ERROR;
             this._CurrentVersion = currentVersion;
             this._Game = game_name;
             this._CurrentWorkingDirectory = this.GetBinary();
@@ -460,14 +460,14 @@ namespace Launchie
 
         private void CheckBinary()
         {
-            if (this._Code != -1)
+            if (this._Code != CraftyResult.ERROR)
                 return;
             this._ForceCheckBinary();
         }
 
         private void CheckBinary(object callback)
         {
-            if (this._aState.Code != -2 && this._aState.Code != -1)
+            if (this._aState.Code != CraftyResult.UNKNOWN && this._aState.Code != CraftyResult.ERROR)
             {
                 if (callback != null)
                     ((CraftyDelegate)callback)(this._aState);
@@ -515,7 +515,7 @@ namespace Launchie
 
         private void _ForceCheckBinary()
         {
-            this._Code = 0;
+            this._Code = CraftyResult.CHECK_NO_PATCH;
             try
             {
                 try
@@ -537,7 +537,7 @@ namespace Launchie
                                 if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
                                 {
                                     this._AvailableVersion = strArray[1];
-                                    this._Code = 1;
+                                    this._Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
                             }
@@ -561,7 +561,7 @@ namespace Launchie
                                 if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
                                 {
                                     this._AvailableVersion = strArray[1];
-                                    this._Code = 1;
+                                    this._Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
                             }
@@ -573,7 +573,7 @@ namespace Launchie
                     HttpWebResponse response = (HttpWebResponse)ex.Response;
                     if (response == null)
                         throw;
-                    if ((int)response.StatusCode == 404)
+                    if (response.StatusCode == HttpStatusCode.NotFound)
                     {
                         string str;
                         this.CheckBack();
@@ -598,7 +598,7 @@ namespace Launchie
                         string[] strArray = new ConfigReader(str, this._FilesBaseURI).from(this._CurrentVersion);
                         if (strArray != null)
                         {
-                            this._Code = 1;
+                            this._Code = CraftyResult.CHECK_PATCH_EXISTS;
                             this._AvailableVersion = strArray[2];
                             if (strArray[1] == null)
                             {
@@ -607,7 +607,7 @@ namespace Launchie
                             }
                         }
                         else
-                            this._Code = 0;
+                            this._Code = CraftyResult.CHECK_NO_PATCH;
                     }
                     else
                         throw;
@@ -625,7 +625,7 @@ namespace Launchie
             catch (Exception ex)
             {
                 this.handleException(ex);
-                this._Code = -1;
+                this._Code = CraftyResult.ERROR;
             }
         }
 
@@ -646,7 +646,7 @@ namespace Launchie
                         StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
                         string end = streamReader.ReadToEnd();
                         streamReader.Close();
-                        this._aState.Code = 0;
+                        this._aState.Code = CraftyResult.CHECK_NO_PATCH;
                         foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
                         {
                             if (str1.Length > 0)
@@ -655,7 +655,7 @@ namespace Launchie
                                 if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
                                 {
                                     this._AvailableVersion = strArray[1];
-                                    this._aState.Code = 1;
+                                    this._aState.Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
                             }
@@ -669,7 +669,7 @@ namespace Launchie
                         StreamReader streamReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
                         string end = streamReader.ReadToEnd();
                         streamReader.Close();
-                        this._aState.Code = 0;
+                        this._aState.Code = CraftyResult.CHECK_NO_PATCH;
                         foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
                         {
                             if (str1.Length > 0)
@@ -678,7 +678,7 @@ namespace Launchie
                                 if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
                                 {
                                     this._AvailableVersion = strArray[1];
-                                    this._aState.Code = 1;
+                                    this._aState.Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
                             }
@@ -690,7 +690,7 @@ namespace Launchie
                     HttpWebResponse response = (HttpWebResponse)ex.Response;
                     if (response == null)
                         throw;
-                    if ((int)response.StatusCode == 404)
+                    if (response.StatusCode == HttpStatusCode.NotFound)
                     {
                         string str;
                         this.CheckBack();
@@ -713,10 +713,10 @@ namespace Launchie
                             streamReader.Close();
                         }
                         string[] strArray = new ConfigReader(str, this._FilesBaseURI).from(this._CurrentVersion);
-                        this._aState.Code = 0;
+                        this._aState.Code = CraftyResult.CHECK_NO_PATCH;
                         if (strArray != null)
                         {
-                            this._aState.Code = 1;
+                            this._aState.Code = CraftyResult.CHECK_PATCH_EXISTS;
                             this._AvailableVersion = strArray[2];
                             if (strArray[1] == null)
                             {
@@ -737,7 +737,7 @@ namespace Launchie
             catch (Exception ex)
             {
                 this.handleException(ex);
-                this._aState.Code = -1;
+                this._aState.Code = CraftyResult.ERROR;
                 this._aState.Exception = ex;
                 if (craftyDelegate != null)
                     craftyDelegate(this._aState);
@@ -995,7 +995,7 @@ namespace Launchie
                     input = webRequest.GetResponse().GetResponseStream();
                 }
                 long num = 0;
-                DirectoryInfo directoryInfo1 = new DirectoryInfo(GetMacOSBundlePath() +"__patch");
+                DirectoryInfo directoryInfo1 = new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER);
                 if (!directoryInfo1.Exists)
                 {
                     directoryInfo1.Create();
@@ -1027,7 +1027,7 @@ namespace Launchie
                             num += num3;
                             _Progress = Convert.ToDouble(num * 100L) / this._Size;
                             if (craftyDelegate2 != null)
-                                craftyDelegate2(new CraftyResult(1));
+                                craftyDelegate2(new CraftyResult(CraftyResult.OK));
                         }
                     }
                     stream.Close();
@@ -1042,12 +1042,12 @@ namespace Launchie
                 {
                     this._Progress = 100.0;
                     if (craftyDelegate2 != null)
-                        craftyDelegate2(new CraftyResult(1));
+                        craftyDelegate2(new CraftyResult(CraftyResult.OK));
                 }
                 this._Downloaded = true;
                 this._Progress = 0.0;
                 if (craftyDelegate1 != null)
-                    craftyDelegate1(new CraftyResult(1));
+                    craftyDelegate1(new CraftyResult(CraftyResult.OK));
             }
             catch (ThreadAbortException)
             {
@@ -1057,7 +1057,7 @@ namespace Launchie
                 this.handleException(ex);
                 if (craftyDelegate1 == null)
                     return;
-                craftyDelegate1(new CraftyResult(-1));
+                craftyDelegate1(new CraftyResult(CraftyResult.ERROR));
             }
         }
 
@@ -1311,7 +1311,7 @@ namespace Launchie
                                 ++num2;
                                 this._Progress = num2 * 100.0 / num1;
                                 if (craftyDelegate2 != null)
-                                    craftyDelegate2(new CraftyResult(1));
+                                    craftyDelegate2(new CraftyResult(CraftyResult.OK));
                             }
                             else
                                 System.IO.Directory.CreateDirectory(this.GetEntryPath(patchDirectory, filePath));
@@ -1321,10 +1321,10 @@ namespace Launchie
                 new FileInfo(patchDirectory.FullName + _DirectorySeparator + "patch.zip").Delete();
                 this._Progress = 100.0;
                 if (craftyDelegate2 != null)
-                    craftyDelegate2(new CraftyResult(1));
+                    craftyDelegate2(new CraftyResult(CraftyResult.OK));
                 this._Progress = 0.0;
                 if (craftyDelegate1 != null)
-                    craftyDelegate1(new CraftyResult(1));
+                    craftyDelegate1(new CraftyResult(CraftyResult.OK));
             }
             catch (ThreadAbortException)
             {
@@ -1334,7 +1334,7 @@ namespace Launchie
                 this.handleException(ex);
                 if (craftyDelegate1 == null)
                     return;
-                craftyDelegate1(new CraftyResult(-1));
+                craftyDelegate1(new CraftyResult(CraftyResult.ERROR));
             }
         }
 
