@@ -38,7 +38,7 @@ namespace Launchie
 
         private int _RequiredJavaVersion = -2;
 
-        private CraftyResult _aState = new CraftyResult();
+        private CraftyResult _CheckResult = new CraftyResult();
 
         private string _FilesBaseURI;
 
@@ -50,9 +50,9 @@ namespace Launchie
 
         private string _DirectorySeparator;
 
-        private string _CurrentWorkingDirectory;
+        private string _BinaryPath;
 
-        private string _FileName;
+        private string _PatchURI;
 
         private string _Game;
 
@@ -70,7 +70,7 @@ namespace Launchie
 
         private bool _ForceAdmin;
 
-        private OnDone _DownloadedHandler;
+        private OnDone _DoneHandler;
 
         private OnError _ErrorHandler;
 
@@ -89,7 +89,7 @@ namespace Launchie
 
         public void setOnDone(OnDone handler)
         {
-            this._DownloadedHandler = handler;
+            this._DoneHandler = handler;
         }
 
         public void setOnTimeout(OnTimeout handler)
@@ -151,7 +151,7 @@ namespace Launchie
             this._Backup_Web_Hostname = hostname;
         }
 
-        private string GetMacOSBundlePath()
+        private string GetGameTempPath()
         {
             return (this.isWindows() ? Environment.GetEnvironmentVariable("TEMP") : "/var/tmp/") + _DirectorySeparator + "Crafty" + _DirectorySeparator + _Game + _DirectorySeparator;
         }
@@ -162,9 +162,9 @@ namespace Launchie
             {
                 if (this.isUnix())
                 {
-                    if (this.isArchive())
+                    if (this.isMacOS())
                     {
-                        string path = this.GetMacOSBundlePath();
+                        string path = this.GetGameTempPath();
                         try
                         {
                             Directory.Delete(path + UPDATED_PATCH_FOLDER, true);
@@ -182,7 +182,7 @@ namespace Launchie
                     }
                     else
                     {
-                        DirectoryInfo directoryInfo = new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER);
+                        DirectoryInfo directoryInfo = new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER);
                         if (directoryInfo.Exists)
                         {
                             directoryInfo.Delete(true);
@@ -194,7 +194,7 @@ namespace Launchie
                 }
                 else
                 {
-                    string str = this.GetMacOSBundlePath();
+                    string str = this.GetGameTempPath();
                     try
                     {
                         Directory.Delete(str + UPDATED_PATCH_FOLDER, true);
@@ -228,7 +228,7 @@ namespace Launchie
 
         private void RequiredVersionCheck()
         {
-            if (this.isUnix() && !this.isArchive())
+            if (this.isUnix() && !this.isMacOS())
             {
                 int num = 0;
                 string str = null;
@@ -274,7 +274,7 @@ namespace Launchie
             return Environment.OSVersion.Platform == PlatformID.Unix;
         }
 
-        private bool isArchive()
+        private bool isMacOS()
         {
             if (!this.isUnix())
                 return false;
@@ -314,7 +314,7 @@ namespace Launchie
             }
             else
             {
-                string path = this.GetMacOSBundlePath() + ERROR_FILE;
+                string path = this.GetGameTempPath() + ERROR_FILE;
                 Directory.CreateDirectory(new FileInfo(path).DirectoryName);
                 File.AppendAllText(path, "[" + DateTime.Now.ToString() + "] " + e + "\n\n");
                 if (this._ErrorHandler == null)
@@ -340,7 +340,7 @@ namespace Launchie
             this._Code = CraftyResult.ERROR;
             this._CurrentVersion = currentVersion;
             this._Game = game_name;
-            this._CurrentWorkingDirectory = this.GetBinary();
+            this._BinaryPath = this.GetBinary();
             this._FilesBaseURI = url;
             this._HttpHeaders = new WebHeaderCollection();
             this._Backup_Web_Hostname = "http://google.com";
@@ -367,7 +367,7 @@ namespace Launchie
             return null;
         }
 
-        private void CheckBack()
+        private void CheckBackupConnector()
         {
             if (this._HttpRequestType == 0)
             {
@@ -390,7 +390,7 @@ namespace Launchie
         private string GetBinary()
         {
             string str = "";
-            if (this.isArchive())
+            if (this.isMacOS())
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo("/bin/ps", "-o comm -p " + Process.GetCurrentProcess().Id);
                 startInfo.RedirectStandardOutput = true;
@@ -430,14 +430,14 @@ namespace Launchie
         {
             if (async)
             {
-                Thread thread = new Thread(new ParameterizedThreadStart(this.CheckBinary));
+                Thread thread = new Thread(new ParameterizedThreadStart(this._Check));
 
                 thread.IsBackground = background;
 			
                 thread.Start(callback);
             }
             else
-                this.CheckBinary(callback);
+                this._Check(callback);
         }
 
         public int Check()
@@ -449,31 +449,31 @@ namespace Launchie
         {
             if (async)
             {
-                Thread thread = new Thread(new ThreadStart(this.CheckBinary));
+                Thread thread = new Thread(new ThreadStart(this._Check));
                 thread.IsBackground = background;
                 thread.Start();
                 return 0;
             }
-            this.CheckBinary();
+            this._Check();
             return this._Code;
         }
 
-        private void CheckBinary()
+        private void _Check()
         {
             if (this._Code != CraftyResult.ERROR)
                 return;
-            this._ForceCheckBinary();
+            this._ForceCheck();
         }
 
-        private void CheckBinary(object callback)
+        private void _Check(object callback)
         {
-            if (this._aState.Code != CraftyResult.UNKNOWN && this._aState.Code != CraftyResult.ERROR)
+            if (this._CheckResult.Code != CraftyResult.UNKNOWN && this._CheckResult.Code != CraftyResult.ERROR)
             {
                 if (callback != null)
-                    ((CraftyDelegate)callback)(this._aState);
+                    ((CraftyDelegate)callback)(this._CheckResult);
                 return;
             }
-            this._ForceCheckBinary(callback);
+            this._ForceCheck(callback);
         }
 
         public void ForceCheck(CraftyDelegate callback)
@@ -485,13 +485,13 @@ namespace Launchie
         {
             if (async)
             {
-                Thread thread = new Thread(new ParameterizedThreadStart(this._ForceCheckBinary));
+                Thread thread = new Thread(new ParameterizedThreadStart(this._ForceCheck));
                
                 thread.IsBackground = background;
                 thread.Start(callback);
             }
             else
-                this._ForceCheckBinary(callback);
+                this._ForceCheck(callback);
         }
 
         public int ForceCheck()
@@ -503,24 +503,24 @@ namespace Launchie
         {
             if (async)
             {
-                Thread thread = new Thread(new ThreadStart(this._ForceCheckBinary));
+                Thread thread = new Thread(new ThreadStart(this._ForceCheck));
              
                 thread.IsBackground = background;
                 thread.Start();
                 return 0;
             }
-            this._ForceCheckBinary();
+            this._ForceCheck();
             return this._Code;
         }
 
-        private void _ForceCheckBinary()
+        private void _ForceCheck()
         {
             this._Code = CraftyResult.CHECK_NO_PATCH;
             try
             {
                 try
                 {
-                    this.CheckBack();
+                    this.CheckBackupConnector();
                     if (this._HttpRequestType == 1)
                     {
                         HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/versions.txt");
@@ -576,7 +576,7 @@ namespace Launchie
                     if (response.StatusCode == HttpStatusCode.NotFound)
                     {
                         string str;
-                        this.CheckBack();
+                        this.CheckBackupConnector();
                         if (this._HttpRequestType == 1)
                         {
                             HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/config.json");
@@ -603,7 +603,7 @@ namespace Launchie
                             if (strArray[1] == null)
                             {
                                 this._isConfig = true;
-                                this._FileName = strArray[0];
+                                this._PatchURI = strArray[0];
                             }
                         }
                         else
@@ -612,11 +612,11 @@ namespace Launchie
                     else
                         throw;
                 }
-                if (this._DownloadedHandler != null)
+                if (this._DoneHandler != null)
                 {
-                    OnDone downloadedHandler = this._DownloadedHandler;
-                    this._DownloadedHandler = null;
-                    downloadedHandler();
+                    OnDone doneHandler = this._DoneHandler;
+                    this._DoneHandler = null;
+                    doneHandler();
                 }
             }
             catch (ThreadAbortException)
@@ -629,15 +629,15 @@ namespace Launchie
             }
         }
 
-        private void _ForceCheckBinary(object callback)
+        private void _ForceCheck(object callback)
         {
             CraftyDelegate craftyDelegate = (CraftyDelegate)callback;
-            this._aState = new CraftyResult();
+            this._CheckResult = new CraftyResult();
             try
             {
                 try
                 {
-                    this.CheckBack();
+                    this.CheckBackupConnector();
                     if (this._HttpRequestType == 1)
                     {
                         HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/versions.txt");
@@ -646,7 +646,7 @@ namespace Launchie
                         StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
                         string end = streamReader.ReadToEnd();
                         streamReader.Close();
-                        this._aState.Code = CraftyResult.CHECK_NO_PATCH;
+                        this._CheckResult.Code = CraftyResult.CHECK_NO_PATCH;
                         foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
                         {
                             if (str1.Length > 0)
@@ -655,7 +655,7 @@ namespace Launchie
                                 if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
                                 {
                                     this._AvailableVersion = strArray[1];
-                                    this._aState.Code = CraftyResult.CHECK_PATCH_EXISTS;
+                                    this._CheckResult.Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
                             }
@@ -669,7 +669,7 @@ namespace Launchie
                         StreamReader streamReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
                         string end = streamReader.ReadToEnd();
                         streamReader.Close();
-                        this._aState.Code = CraftyResult.CHECK_NO_PATCH;
+                        this._CheckResult.Code = CraftyResult.CHECK_NO_PATCH;
                         foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
                         {
                             if (str1.Length > 0)
@@ -678,7 +678,7 @@ namespace Launchie
                                 if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
                                 {
                                     this._AvailableVersion = strArray[1];
-                                    this._aState.Code = CraftyResult.CHECK_PATCH_EXISTS;
+                                    this._CheckResult.Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
                             }
@@ -693,7 +693,7 @@ namespace Launchie
                     if (response.StatusCode == HttpStatusCode.NotFound)
                     {
                         string str;
-                        this.CheckBack();
+                        this.CheckBackupConnector();
                         if (this._HttpRequestType == 1)
                         {
                             HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/config.json");
@@ -713,15 +713,15 @@ namespace Launchie
                             streamReader.Close();
                         }
                         string[] strArray = new ConfigReader(str, this._FilesBaseURI).from(this._CurrentVersion);
-                        this._aState.Code = CraftyResult.CHECK_NO_PATCH;
+                        this._CheckResult.Code = CraftyResult.CHECK_NO_PATCH;
                         if (strArray != null)
                         {
-                            this._aState.Code = CraftyResult.CHECK_PATCH_EXISTS;
+                            this._CheckResult.Code = CraftyResult.CHECK_PATCH_EXISTS;
                             this._AvailableVersion = strArray[2];
                             if (strArray[1] == null)
                             {
                                 this._isConfig = true;
-                                this._FileName = strArray[0];
+                                this._PatchURI = strArray[0];
                             }
                         }
                     }
@@ -729,7 +729,7 @@ namespace Launchie
                         throw;
                 }
                 if (craftyDelegate != null)
-                    craftyDelegate(this._aState);
+                    craftyDelegate(this._CheckResult);
             }
             catch (ThreadAbortException)
             {
@@ -737,10 +737,10 @@ namespace Launchie
             catch (Exception ex)
             {
                 this.handleException(ex);
-                this._aState.Code = CraftyResult.ERROR;
-                this._aState.Exception = ex;
+                this._CheckResult.Code = CraftyResult.ERROR;
+                this._CheckResult.Exception = ex;
                 if (craftyDelegate != null)
-                    craftyDelegate(this._aState);
+                    craftyDelegate(this._CheckResult);
             }
         }
 
@@ -768,7 +768,7 @@ namespace Launchie
         {
             try
             {
-                this.CheckBack();
+                this.CheckBackupConnector();
                 if (this._HttpRequestType == 1)
                 {
                     HTTP.Request request = new HTTP.Request(this._FilesBaseURI + "/" + this._CurrentVersion + "_" + this._AvailableVersion + "/release_notes.txt");
@@ -787,11 +787,11 @@ namespace Launchie
                     this._ReleaseNotes = streamReader.ReadToEnd();
                     streamReader.Close();
                 }
-                if (this._DownloadedHandler == null)
+                if (this._DoneHandler == null)
                     return;
-                OnDone downloadedHandler = this._DownloadedHandler;
-                this._DownloadedHandler = null;
-                downloadedHandler();
+                OnDone doneHandler = this._DoneHandler;
+                this._DoneHandler = null;
+                doneHandler();
             }
             catch (ThreadAbortException)
             {
@@ -873,14 +873,14 @@ namespace Launchie
                 string url;
                 if (this._isConfig)
                 {
-                    url = this._FileName;
+                    url = this._PatchURI;
                 }
                 else
                 {
                     url = this._FilesBaseURI + _DirectorySeparator + this._CurrentVersion + "_" + this._AvailableVersion + _DirectorySeparator + "patch.zip";
                 }
                 Stream input = null;
-                this.CheckBack();
+                this.CheckBackupConnector();
                 if (this._HttpRequestType == 1)
                 {
                     HTTP.Request request = new HTTP.Request(url);
@@ -896,7 +896,7 @@ namespace Launchie
                     input = webRequest.GetResponse().GetResponseStream();
                 }
                 long num = 0;
-                DirectoryInfo directoryInfo1 = new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER);
+                DirectoryInfo directoryInfo1 = new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER);
                 directoryInfo1.Create();
                 directoryInfo1.Attributes |= FileAttributes.Hidden;
                 while (!directoryInfo1.Exists)
@@ -945,11 +945,11 @@ namespace Launchie
                 }
                 this._Downloaded = true;
                 this._Progress = 0.0;
-                if (this._DownloadedHandler != null)
+                if (this._DoneHandler != null)
                 {
-                    OnDone downloadedHandler = this._DownloadedHandler;
-                    this._DownloadedHandler = null;
-                    downloadedHandler();
+                    OnDone doneHandler = this._DoneHandler;
+                    this._DoneHandler = null;
+                    doneHandler();
                 }
             }
             catch (ThreadAbortException)
@@ -972,14 +972,14 @@ namespace Launchie
                 string url;
                 if (this._isConfig)
                 {
-                    url = this._FileName;
+                    url = this._PatchURI;
                 }
                 else
                 {
                     url = this._FilesBaseURI + _DirectorySeparator + this._CurrentVersion + "_" + this._AvailableVersion + _DirectorySeparator + "patch.zip";
                 }
                 Stream input = null;
-                this.CheckBack();
+                this.CheckBackupConnector();
                 if (this._HttpRequestType == 1)
                 {
                     HTTP.Request request = new HTTP.Request(url);
@@ -995,7 +995,7 @@ namespace Launchie
                     input = webRequest.GetResponse().GetResponseStream();
                 }
                 long num = 0;
-                DirectoryInfo directoryInfo1 = new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER);
+                DirectoryInfo directoryInfo1 = new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER);
                 if (!directoryInfo1.Exists)
                 {
                     directoryInfo1.Create();
@@ -1088,14 +1088,14 @@ namespace Launchie
                 string requestUriString;
                 if (this._isConfig)
                 {
-                    requestUriString = this._FileName;
+                    requestUriString = this._PatchURI;
                 }
                 else
                 {
                     requestUriString = this._FilesBaseURI + _DirectorySeparator + this._CurrentVersion + "_" + this._AvailableVersion + _DirectorySeparator + "patch.zip";
                 }
                 string s = "";
-                this.CheckBack();
+                this.CheckBackupConnector();
                 if (this._HttpRequestType == 1)
                 {
                     HTTP.Request request = new HTTP.Request(requestUriString);
@@ -1207,7 +1207,7 @@ namespace Launchie
                 int num1 = 0;
                 int num2 = 0;
                 DirectoryInfo patchDirectory = null;
-                foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER).GetDirectories())
+                foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER).GetDirectories())
                 {
                     if (new FileInfo(directoryInfo.FullName + _DirectorySeparator + "patch.zip").Exists && directoryInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length == 1)
                     {
@@ -1251,11 +1251,11 @@ namespace Launchie
                 if (this._ProgressHandler != null)
                     this._ProgressHandler(_Progress);
                 this._Progress = 0.0;
-                if (this._DownloadedHandler != null)
+                if (this._DoneHandler != null)
                 {
-                    OnDone downloadedHandler = this._DownloadedHandler;
-                    this._DownloadedHandler = null;
-                    downloadedHandler();
+                    OnDone doneHandler = this._DoneHandler;
+                    this._DoneHandler = null;
+                    doneHandler();
                 }
             }
             catch (ThreadAbortException)
@@ -1279,7 +1279,7 @@ namespace Launchie
                 int num1 = 0;
                 int num2 = 0;
                 DirectoryInfo patchDirectory = null;
-                foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetMacOSBundlePath() + UPDATED_PATCH_FOLDER).GetDirectories())
+                foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER).GetDirectories())
                 {
                     if (new FileInfo(directoryInfo.FullName + _DirectorySeparator + "patch.zip").Exists && directoryInfo.GetFiles("*", SearchOption.TopDirectoryOnly).Length == 1)
                     {
@@ -1363,16 +1363,16 @@ namespace Launchie
                 object[] objArray = new object[5]
                 {
                     "CraftY",
-                    this._CurrentWorkingDirectory,
+                    this._BinaryPath,
                     Process.GetCurrentProcess().Id,
                     1,
                     this._ForceAdmin ? 1 : 0
                 };
-                if (this.isUnix() && this.isArchive())
+                if (this.isUnix() && this.isMacOS())
                 {
                     string str1 = "Contents/MacOS/updater";
                  
-                    string path = this.GetMacOSBundlePath();
+                    string path = this.GetGameTempPath();
 
                     object[] objArray1 = new object[5]
                         {
@@ -1384,12 +1384,12 @@ namespace Launchie
                         };
 
                     objArray1[1] =
-                        Path.GetFileName(_CurrentWorkingDirectory.Substring(0, _CurrentWorkingDirectory.IndexOf(".app") + 4));
+                        Path.GetFileName(_BinaryPath.Substring(0, _BinaryPath.IndexOf(".app") + 4));
 
                     Stream manifestResourceStream1 = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_mac");
 
                     using (ZipReader zip = ZipReader.Open(manifestResourceStream1))
-                        zip.WriteAllToDirectory(GetMacOSBundlePath(), new ExtractionOptions { ExtractFullPath = true });
+                        zip.WriteAllToDirectory(GetGameTempPath(), new ExtractionOptions { ExtractFullPath = true });
                     manifestResourceStream1.Close();
                   
 
@@ -1425,7 +1425,7 @@ namespace Launchie
                     objList.Add(Environment.CurrentDirectory);
                     objList.Add(this._Game);
                     string arguments = string.Format("{0} \"{1}\" {2} {3} {4} \"{5}\" {6}", objList.ToArray());
-                    string str = this.GetMacOSBundlePath() + "updater.exe";
+                    string str = this.GetGameTempPath() + "updater.exe";
                     FileStream fileStream = File.Create(str);
                     Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_win");
                     using (fileStream)
@@ -1440,11 +1440,11 @@ namespace Launchie
                         startInfo.Verb = "runas";
                     Process.Start(startInfo);
                 }
-                if (this._DownloadedHandler == null)
+                if (this._DoneHandler == null)
                     return;
-                OnDone downloadedHandler = this._DownloadedHandler;
-                this._DownloadedHandler = null;
-                downloadedHandler();
+                OnDone doneHandler = this._DoneHandler;
+                this._DoneHandler = null;
+                doneHandler();
             }
             catch (Exception ex)
             {
