@@ -194,17 +194,17 @@ namespace Launchie
                 }
                 else
                 {
-                    string str = this.GetGameTempPath();
+                    string path = this.GetGameTempPath();
                     try
                     {
-                        Directory.Delete(str + UPDATED_PATCH_FOLDER, true);
+                        Directory.Delete(path + UPDATED_PATCH_FOLDER, true);
                     }
                     catch (Exception)
                     {
                     }
                     try
                     {
-                        File.Delete(str + "updater.exe");
+                        File.Delete(path + "updater.exe");
                     }
                     catch (Exception)
                     {
@@ -220,18 +220,18 @@ namespace Launchie
 
         private string GetJavaPathUNIX()
         {
-            string path2 = "";
+            string path = "";
             if (File.Exists("/usr/bin/java"))
-                path2 = new FileInfo("/usr/bin/java").FullName;
-            return path2;
+                path = new FileInfo("/usr/bin/java").FullName;
+            return path;
         }
 
         private void RequiredVersionCheck()
         {
             if (this.isUnix() && !this.isMacOS())
             {
-                int num = 0;
-                string str = null;
+                int comparison = 0;
+                string javaVersion = null;
                 try
                 {
                     string javaPathUnix = this.GetJavaPathUNIX();
@@ -245,15 +245,15 @@ namespace Launchie
                     Process process = new Process();
                     process.StartInfo = startInfo;
                     process.Start();
-                    string input = process.StandardError.ReadLine();
+                    string versionLine = process.StandardError.ReadLine();
                     process.WaitForExit();
-                    Match match = Regex.Match(input, "\"(.*?)\"");
+                    Match match = Regex.Match(versionLine, "\"(.*?)\"");
                     if (match.Success)
                     {
-                        str = match.Groups[1].ToString();
-                        num = str.CompareTo("1.7") != -1 ? 1 : -1;
+                        javaVersion = match.Groups[1].ToString();
+                        comparison = javaVersion.CompareTo("1.7") != -1 ? 1 : -1;
                     }
-                    this._RequiredJavaVersion = num != -1 ? 0 : -1;
+                    this._RequiredJavaVersion = comparison != -1 ? 0 : -1;
                 }
                 catch
                 {
@@ -389,7 +389,7 @@ namespace Launchie
 
         private string GetBinary()
         {
-            string str = "";
+            string binary = "";
             if (this.isMacOS())
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo("/bin/ps", "-o comm -p " + Process.GetCurrentProcess().Id);
@@ -401,19 +401,19 @@ namespace Launchie
                 process.StartInfo = startInfo;
                 process.Start();
                 process.StandardOutput.ReadLine();
-                str = process.StandardOutput.ReadLine();
+                binary = process.StandardOutput.ReadLine();
                 process.WaitForExit();
             }
             else
             {
-                str = Environment.GetCommandLineArgs()[0];
+                binary = Environment.GetCommandLineArgs()[0];
                 if (this.isUnix())
                 {
-                    Environment.CurrentDirectory = new FileInfo(str).DirectoryName;
-                    str = new FileInfo(str).Name;
+                    Environment.CurrentDirectory = new FileInfo(binary).DirectoryName;
+                    binary = new FileInfo(binary).Name;
                 }
             }
-            return str;
+            return binary;
         }
         
         public void Check(CraftyDelegate callback)
@@ -527,16 +527,16 @@ namespace Launchie
                         request.Headers = this._HttpHeaders;
                         request.Timeout = this._Timeout;
                         StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
-                        string end = streamReader.ReadToEnd();
+                        string versionList = streamReader.ReadToEnd();
                         streamReader.Close();
-                        foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
+                        foreach (string line in versionList.Split(new char[2] { '\n', '\r' }))
                         {
-                            if (str1.Length > 0)
+                            if (line.Length > 0)
                             {
-                                string[] strArray = str1.Split(new char[2] { ' ', '\t' });
-                                if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
+                                string[] parts = line.Split(new char[2] { ' ', '\t' });
+                                if (parts.Length == 2 && parts[0] == this._CurrentVersion)
                                 {
-                                    this._AvailableVersion = strArray[1];
+                                    this._AvailableVersion = parts[1];
                                     this._Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
@@ -550,17 +550,17 @@ namespace Launchie
                         httpWebRequest.Timeout = this._Timeout;
                         WebResponse response = httpWebRequest.GetResponse();
                         StreamReader streamReader = new StreamReader(response.GetResponseStream());
-                        string end = streamReader.ReadToEnd();
+                        string versionList = streamReader.ReadToEnd();
                         streamReader.Close();
                         response.Close();
-                        foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
+                        foreach (string line in versionList.Split(new char[2] { '\n', '\r' }))
                         {
-                            if (str1.Length > 0)
+                            if (line.Length > 0)
                             {
-                                string[] strArray = str1.Split(new char[2] { ' ', '\t' });
-                                if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
+                                string[] parts = line.Split(new char[2] { ' ', '\t' });
+                                if (parts.Length == 2 && parts[0] == this._CurrentVersion)
                                 {
-                                    this._AvailableVersion = strArray[1];
+                                    this._AvailableVersion = parts[1];
                                     this._Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
@@ -575,7 +575,7 @@ namespace Launchie
                         throw;
                     if (response.StatusCode == HttpStatusCode.NotFound)
                     {
-                        string str;
+                        string configText;
                         this.CheckBackupConnector();
                         if (this._HttpRequestType == 1)
                         {
@@ -583,7 +583,7 @@ namespace Launchie
                             request.Headers = this._HttpHeaders;
                             request.Timeout = this._Timeout;
                             StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
-                            str = streamReader.ReadToEnd();
+                            configText = streamReader.ReadToEnd();
                             streamReader.Close();
                         }
                         else
@@ -592,18 +592,18 @@ namespace Launchie
                             httpWebRequest.Headers = this._HttpHeaders;
                             httpWebRequest.Timeout = this._Timeout;
                             StreamReader streamReader = new StreamReader(httpWebRequest.GetResponse().GetResponseStream());
-                            str = streamReader.ReadToEnd();
+                            configText = streamReader.ReadToEnd();
                             streamReader.Close();
                         }
-                        string[] strArray = new ConfigReader(str, this._FilesBaseURI).from(this._CurrentVersion);
-                        if (strArray != null)
+                        string[] parts = new ConfigReader(configText, this._FilesBaseURI).from(this._CurrentVersion);
+                        if (parts != null)
                         {
                             this._Code = CraftyResult.CHECK_PATCH_EXISTS;
-                            this._AvailableVersion = strArray[2];
-                            if (strArray[1] == null)
+                            this._AvailableVersion = parts[2];
+                            if (parts[1] == null)
                             {
                                 this._isConfig = true;
-                                this._PatchURI = strArray[0];
+                                this._PatchURI = parts[0];
                             }
                         }
                         else
@@ -644,17 +644,17 @@ namespace Launchie
                         request.Headers = this._HttpHeaders;
                         request.Timeout = this._Timeout;
                         StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
-                        string end = streamReader.ReadToEnd();
+                        string versionList = streamReader.ReadToEnd();
                         streamReader.Close();
                         this._CheckResult.Code = CraftyResult.CHECK_NO_PATCH;
-                        foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
+                        foreach (string line in versionList.Split(new char[2] { '\n', '\r' }))
                         {
-                            if (str1.Length > 0)
+                            if (line.Length > 0)
                             {
-                                string[] strArray = str1.Split(new char[2] { ' ', '\t' });
-                                if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
+                                string[] parts = line.Split(new char[2] { ' ', '\t' });
+                                if (parts.Length == 2 && parts[0] == this._CurrentVersion)
                                 {
-                                    this._AvailableVersion = strArray[1];
+                                    this._AvailableVersion = parts[1];
                                     this._CheckResult.Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
@@ -667,17 +667,17 @@ namespace Launchie
                         webRequest.Headers = this._HttpHeaders;
                         webRequest.Timeout = this._Timeout;
                         StreamReader streamReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
-                        string end = streamReader.ReadToEnd();
+                        string versionList = streamReader.ReadToEnd();
                         streamReader.Close();
                         this._CheckResult.Code = CraftyResult.CHECK_NO_PATCH;
-                        foreach (string str1 in end.Split(new char[2] { '\n', '\r' }))
+                        foreach (string line in versionList.Split(new char[2] { '\n', '\r' }))
                         {
-                            if (str1.Length > 0)
+                            if (line.Length > 0)
                             {
-                                string[] strArray = str1.Split(new char[2] { ' ', '\t' });
-                                if (strArray.Length == 2 && strArray[0] == this._CurrentVersion)
+                                string[] parts = line.Split(new char[2] { ' ', '\t' });
+                                if (parts.Length == 2 && parts[0] == this._CurrentVersion)
                                 {
-                                    this._AvailableVersion = strArray[1];
+                                    this._AvailableVersion = parts[1];
                                     this._CheckResult.Code = CraftyResult.CHECK_PATCH_EXISTS;
                                     this._isConfig = false;
                                 }
@@ -692,7 +692,7 @@ namespace Launchie
                         throw;
                     if (response.StatusCode == HttpStatusCode.NotFound)
                     {
-                        string str;
+                        string configText;
                         this.CheckBackupConnector();
                         if (this._HttpRequestType == 1)
                         {
@@ -700,7 +700,7 @@ namespace Launchie
                             request.Headers = this._HttpHeaders;
                             request.Timeout = this._Timeout;
                             StreamReader streamReader = new StreamReader(request.GetResponse().ResponseStream);
-                            str = streamReader.ReadToEnd();
+                            configText = streamReader.ReadToEnd();
                             streamReader.Close();
                         }
                         else
@@ -709,19 +709,19 @@ namespace Launchie
                             webRequest.Headers = this._HttpHeaders;
                             webRequest.Timeout = this._Timeout;
                             StreamReader streamReader = new StreamReader(webRequest.GetResponse().GetResponseStream());
-                            str = streamReader.ReadToEnd();
+                            configText = streamReader.ReadToEnd();
                             streamReader.Close();
                         }
-                        string[] strArray = new ConfigReader(str, this._FilesBaseURI).from(this._CurrentVersion);
+                        string[] parts = new ConfigReader(configText, this._FilesBaseURI).from(this._CurrentVersion);
                         this._CheckResult.Code = CraftyResult.CHECK_NO_PATCH;
-                        if (strArray != null)
+                        if (parts != null)
                         {
                             this._CheckResult.Code = CraftyResult.CHECK_PATCH_EXISTS;
-                            this._AvailableVersion = strArray[2];
-                            if (strArray[1] == null)
+                            this._AvailableVersion = parts[2];
+                            if (parts[1] == null)
                             {
                                 this._isConfig = true;
-                                this._PatchURI = strArray[0];
+                                this._PatchURI = parts[0];
                             }
                         }
                     }
@@ -829,20 +829,20 @@ namespace Launchie
 
         public void Download(CraftyDelegate callback, CraftyDelegate progressCallback, bool async, bool background)
         {
-            object[] objArray = new object[2]
+            object[] parameters = new object[2]
             {
                 callback,
                 progressCallback
             };
             if (!async)
             {
-                this._Download(objArray);
+                this._Download(parameters);
             }
             else
             {
                 Thread thread = new Thread(new ParameterizedThreadStart(this._Download));
                 thread.IsBackground = background;
-                thread.Start(objArray);
+                thread.Start(parameters);
             }
         }
 
@@ -895,36 +895,36 @@ namespace Launchie
                     webRequest.Timeout = this._Timeout;
                     input = webRequest.GetResponse().GetResponseStream();
                 }
-                long num = 0;
-                DirectoryInfo directoryInfo1 = new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER);
-                directoryInfo1.Create();
-                directoryInfo1.Attributes |= FileAttributes.Hidden;
-                while (!directoryInfo1.Exists)
-                    directoryInfo1.Refresh();
-                int num2 = 0;
-                DirectoryInfo directoryInfo2;
+                long downloaded = 0;
+                DirectoryInfo patchFolder = new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER);
+                patchFolder.Create();
+                patchFolder.Attributes |= FileAttributes.Hidden;
+                while (!patchFolder.Exists)
+                    patchFolder.Refresh();
+                int index = 0;
+                DirectoryInfo patchDirectory;
                 do
                 {
-                    directoryInfo2 = new DirectoryInfo(directoryInfo1.FullName + _DirectorySeparator + num2);
-                    ++num2;
+                    patchDirectory = new DirectoryInfo(patchFolder.FullName + _DirectorySeparator + index);
+                    ++index;
                 }
-                while (directoryInfo2.Exists);
-                directoryInfo2.Create();
-                while (!directoryInfo2.Exists)
-                    directoryInfo2.Refresh();
-                Stream stream = File.Open(directoryInfo2.FullName + _DirectorySeparator + "patch.zip", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
+                while (patchDirectory.Exists);
+                patchDirectory.Create();
+                while (!patchDirectory.Exists)
+                    patchDirectory.Refresh();
+                Stream stream = File.Open(patchDirectory.FullName + _DirectorySeparator + "patch.zip", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
                 try
                 {
-                    int num3;
+                    int count;
                     byte[] buffer = new byte[16384];
-                    while ((num3 = input.Read(buffer, 0, buffer.Length)) > 0)
+                    while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
                     {
                        
-                        stream.Write(buffer, 0, num3);
+                        stream.Write(buffer, 0, count);
                         if (_Size > 0)
                         {
-                            num += num3;
-                            _Progress = Convert.ToDouble(num * 100L) / this._Size;
+                            downloaded += count;
+                            _Progress = Convert.ToDouble(downloaded * 100L) / this._Size;
                             if (this._ProgressHandler != null)
                                 _ProgressHandler(_Progress);
                         }
@@ -963,8 +963,8 @@ namespace Launchie
 
         private void _Download(object parameters)
         {
-            CraftyDelegate craftyDelegate1 = (CraftyDelegate)((object[])parameters)[0];
-            CraftyDelegate craftyDelegate2 = (CraftyDelegate)((object[])parameters)[1];
+            CraftyDelegate callback = (CraftyDelegate)((object[])parameters)[0];
+            CraftyDelegate progressCallback = (CraftyDelegate)((object[])parameters)[1];
             try
             {
                 if (this._Size == -1)
@@ -994,40 +994,40 @@ namespace Launchie
                     webRequest.Timeout = this._Timeout;
                     input = webRequest.GetResponse().GetResponseStream();
                 }
-                long num = 0;
-                DirectoryInfo directoryInfo1 = new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER);
-                if (!directoryInfo1.Exists)
+                long downloaded = 0;
+                DirectoryInfo patchFolder = new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER);
+                if (!patchFolder.Exists)
                 {
-                    directoryInfo1.Create();
-                    directoryInfo1.Attributes |= FileAttributes.Hidden;
-                    while (!directoryInfo1.Exists)
-                        directoryInfo1.Refresh();
+                    patchFolder.Create();
+                    patchFolder.Attributes |= FileAttributes.Hidden;
+                    while (!patchFolder.Exists)
+                        patchFolder.Refresh();
                 }
-                int num2 = 0;
-                DirectoryInfo directoryInfo2;
+                int index = 0;
+                DirectoryInfo patchDirectory;
                 do
                 {
-                    directoryInfo2 = new DirectoryInfo(directoryInfo1.FullName + _DirectorySeparator + num2);
-                    ++num2;
+                    patchDirectory = new DirectoryInfo(patchFolder.FullName + _DirectorySeparator + index);
+                    ++index;
                 }
-                while (directoryInfo2.Exists);
-                directoryInfo2.Create();
-                while (!directoryInfo2.Exists)
-                    directoryInfo2.Refresh();
-                Stream stream = File.Open(directoryInfo2.FullName + _DirectorySeparator + "patch.zip", FileMode.Create, FileAccess.Write, FileShare.None);
+                while (patchDirectory.Exists);
+                patchDirectory.Create();
+                while (!patchDirectory.Exists)
+                    patchDirectory.Refresh();
+                Stream stream = File.Open(patchDirectory.FullName + _DirectorySeparator + "patch.zip", FileMode.Create, FileAccess.Write, FileShare.None);
                 try
                 {
-                    int num3;
+                    int count;
                     byte[] buffer = new byte[16384];
-                    while ((num3 = input.Read(buffer, 0, buffer.Length)) > 0)
+                    while ((count = input.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        stream.Write(buffer, 0, num3);
+                        stream.Write(buffer, 0, count);
                         if (_Size > 0)
                         {
-                            num += num3;
-                            _Progress = Convert.ToDouble(num * 100L) / this._Size;
-                            if (craftyDelegate2 != null)
-                                craftyDelegate2(new CraftyResult(CraftyResult.OK));
+                            downloaded += count;
+                            _Progress = Convert.ToDouble(downloaded * 100L) / this._Size;
+                            if (progressCallback != null)
+                                progressCallback(new CraftyResult(CraftyResult.OK));
                         }
                     }
                     stream.Close();
@@ -1041,13 +1041,13 @@ namespace Launchie
                 if (this._Size > 0)
                 {
                     this._Progress = 100.0;
-                    if (craftyDelegate2 != null)
-                        craftyDelegate2(new CraftyResult(CraftyResult.OK));
+                    if (progressCallback != null)
+                        progressCallback(new CraftyResult(CraftyResult.OK));
                 }
                 this._Downloaded = true;
                 this._Progress = 0.0;
-                if (craftyDelegate1 != null)
-                    craftyDelegate1(new CraftyResult(CraftyResult.OK));
+                if (callback != null)
+                    callback(new CraftyResult(CraftyResult.OK));
             }
             catch (ThreadAbortException)
             {
@@ -1055,9 +1055,9 @@ namespace Launchie
             catch (Exception ex)
             {
                 this.handleException(ex);
-                if (craftyDelegate1 == null)
+                if (callback == null)
                     return;
-                craftyDelegate1(new CraftyResult(CraftyResult.ERROR));
+                callback(new CraftyResult(CraftyResult.ERROR));
             }
         }
 
@@ -1085,36 +1085,36 @@ namespace Launchie
         {
             try
             {
-                string requestUriString;
+                string url;
                 if (this._isConfig)
                 {
-                    requestUriString = this._PatchURI;
+                    url = this._PatchURI;
                 }
                 else
                 {
-                    requestUriString = this._FilesBaseURI + _DirectorySeparator + this._CurrentVersion + "_" + this._AvailableVersion + _DirectorySeparator + "patch.zip";
+                    url = this._FilesBaseURI + _DirectorySeparator + this._CurrentVersion + "_" + this._AvailableVersion + _DirectorySeparator + "patch.zip";
                 }
-                string s = "";
+                string contentLength = "";
                 this.CheckBackupConnector();
                 if (this._HttpRequestType == 1)
                 {
-                    HTTP.Request request = new HTTP.Request(requestUriString);
+                    HTTP.Request request = new HTTP.Request(url);
                     request.Headers = this._HttpHeaders;
                     request.Timeout = this._Timeout;
-                    s = request.GetResponse().Headers.Get("Content-Length");
+                    contentLength = request.GetResponse().Headers.Get("Content-Length");
                     request.Close();
                 }
                 else
                 {
-                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(new Uri(requestUriString));
+                    HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(new Uri(url));
                     httpWebRequest.Timeout = this._Timeout;
                     httpWebRequest.Headers = this._HttpHeaders;
                     httpWebRequest.Method = "HEAD";
                     WebResponse response = httpWebRequest.GetResponse();
-                    s = response.Headers.Get("Content-Length");
+                    contentLength = response.Headers.Get("Content-Length");
                     response.Close();
                 }
-                if (!double.TryParse(s, out _Size))
+                if (!double.TryParse(contentLength, out _Size))
                 {
                     this._Size = -1.0;
                     this._Progress = 100.0;
@@ -1161,21 +1161,21 @@ namespace Launchie
 
         public void Extract(CraftyDelegate callback, CraftyDelegate progressCallback, bool async, bool background)
         {
-            object[] objArray = new object[2]
+            object[] parameters = new object[2]
             {
                 callback,
                 progressCallback
             };
             if (!async)
             {
-                this._Extract(objArray);
+                this._Extract(parameters);
             }
             else
             {
                 Thread thread = new Thread(new ParameterizedThreadStart(this._Extract));
                 
                 thread.IsBackground = background;
-                thread.Start(objArray);
+                thread.Start(parameters);
             }
         }
 
@@ -1204,8 +1204,8 @@ namespace Launchie
             this._Extracted = true;
             try
             {
-                int num1 = 0;
-                int num2 = 0;
+                int entryCount = 0;
+                int extractedCount = 0;
                 DirectoryInfo patchDirectory = null;
                 foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER).GetDirectories())
                 {
@@ -1222,7 +1222,7 @@ namespace Launchie
                         while (zipReader.MoveToNextEntry())
                         {
                             if (!zipReader.Entry.IsDirectory)
-                                ++num1;
+                                ++entryCount;
                         }
                     }
                     fileStream.Position = 0L;
@@ -1236,8 +1236,8 @@ namespace Launchie
                                 FileInfo fileInfo = new FileInfo(this.GetEntryPath(patchDirectory, filePath));
                                 System.IO.Directory.CreateDirectory(fileInfo.Directory.FullName);
                                 zipReader.WriteEntryToFile(fileInfo.FullName);
-                                ++num2;
-                                this._Progress = num2 * 100.0 / num1;
+                                ++extractedCount;
+                                this._Progress = extractedCount * 100.0 / entryCount;
                                 if (this._ProgressHandler != null)
                                     this._ProgressHandler(_Progress);
                             }
@@ -1269,15 +1269,15 @@ namespace Launchie
 
         private void _Extract(object parameters)
         {
-            CraftyDelegate craftyDelegate1 = (CraftyDelegate)((object[])parameters)[0];
-            CraftyDelegate craftyDelegate2 = (CraftyDelegate)((object[])parameters)[1];
+            CraftyDelegate callback = (CraftyDelegate)((object[])parameters)[0];
+            CraftyDelegate progressCallback = (CraftyDelegate)((object[])parameters)[1];
             if (!this._Downloaded || this._Extracted)
                 return;
             this._Extracted = true;
             try
             {
-                int num1 = 0;
-                int num2 = 0;
+                int entryCount = 0;
+                int extractedCount = 0;
                 DirectoryInfo patchDirectory = null;
                 foreach (DirectoryInfo directoryInfo in new DirectoryInfo(this.GetGameTempPath() + UPDATED_PATCH_FOLDER).GetDirectories())
                 {
@@ -1294,7 +1294,7 @@ namespace Launchie
                         while (zipReader.MoveToNextEntry())
                         {
                             if (!zipReader.Entry.IsDirectory)
-                                ++num1;
+                                ++entryCount;
                         }
                     }
                     fileStream.Position = 0L;
@@ -1308,10 +1308,10 @@ namespace Launchie
                                 FileInfo fileInfo = new FileInfo(this.GetEntryPath(patchDirectory, filePath));
                                 System.IO.Directory.CreateDirectory(fileInfo.Directory.FullName);
                                 zipReader.WriteEntryToFile(fileInfo.FullName);
-                                ++num2;
-                                this._Progress = num2 * 100.0 / num1;
-                                if (craftyDelegate2 != null)
-                                    craftyDelegate2(new CraftyResult(CraftyResult.OK));
+                                ++extractedCount;
+                                this._Progress = extractedCount * 100.0 / entryCount;
+                                if (progressCallback != null)
+                                    progressCallback(new CraftyResult(CraftyResult.OK));
                             }
                             else
                                 System.IO.Directory.CreateDirectory(this.GetEntryPath(patchDirectory, filePath));
@@ -1320,11 +1320,11 @@ namespace Launchie
                 }
                 new FileInfo(patchDirectory.FullName + _DirectorySeparator + "patch.zip").Delete();
                 this._Progress = 100.0;
-                if (craftyDelegate2 != null)
-                    craftyDelegate2(new CraftyResult(CraftyResult.OK));
+                if (progressCallback != null)
+                    progressCallback(new CraftyResult(CraftyResult.OK));
                 this._Progress = 0.0;
-                if (craftyDelegate1 != null)
-                    craftyDelegate1(new CraftyResult(CraftyResult.OK));
+                if (callback != null)
+                    callback(new CraftyResult(CraftyResult.OK));
             }
             catch (ThreadAbortException)
             {
@@ -1332,9 +1332,9 @@ namespace Launchie
             catch (Exception ex)
             {
                 this.handleException(ex);
-                if (craftyDelegate1 == null)
+                if (callback == null)
                     return;
-                craftyDelegate1(new CraftyResult(CraftyResult.ERROR));
+                callback(new CraftyResult(CraftyResult.ERROR));
             }
         }
 
@@ -1360,7 +1360,7 @@ namespace Launchie
         {
             try
             {
-                object[] objArray = new object[5]
+                object[] updaterArguments = new object[5]
                 {
                     "CraftY",
                     this._BinaryPath,
@@ -1370,11 +1370,11 @@ namespace Launchie
                 };
                 if (this.isUnix() && this.isMacOS())
                 {
-                    string str1 = "Contents/MacOS/updater";
+                    string updaterBinary = "Contents/MacOS/updater";
                  
                     string path = this.GetGameTempPath();
 
-                    object[] objArray1 = new object[5]
+                    object[] macArguments = new object[5]
                         {
                             "CraftY",
                             0,
@@ -1383,28 +1383,28 @@ namespace Launchie
                             "\"" + _Game + "\""
                         };
 
-                    objArray1[1] =
+                    macArguments[1] =
                         Path.GetFileName(_BinaryPath.Substring(0, _BinaryPath.IndexOf(".app") + 4));
 
-                    Stream manifestResourceStream1 = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_mac");
+                    Stream macUpdaterStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_mac");
 
-                    using (ZipReader zip = ZipReader.Open(manifestResourceStream1))
+                    using (ZipReader zip = ZipReader.Open(macUpdaterStream))
                         zip.WriteAllToDirectory(GetGameTempPath(), new ExtractionOptions { ExtractFullPath = true });
-                    manifestResourceStream1.Close();
+                    macUpdaterStream.Close();
                   
 
-                    string file = path + "updater.app/" + str1;
+                    string file = path + "updater.app/" + updaterBinary;
               
                     File.SetAttributes(file, File.GetAttributes(file) | (FileAttributes)UPDATER_ATTRIBUTE_FLAG);
                     ProcessStartInfo startInfo = new ProcessStartInfo();
-                    startInfo.Arguments = string.Format("{0} {1} {2} {3} {4}", objArray1);
+                    startInfo.Arguments = string.Format("{0} {1} {2} {3} {4}", macArguments);
                     startInfo.WorkingDirectory = Environment.CurrentDirectory;
-                    startInfo.FileName = path + "updater.app/" + str1;
+                    startInfo.FileName = path + "updater.app/" + updaterBinary;
                     Process.Start(startInfo);
                 }
                 else if (this.isUnix())
                 {
-                    string arguments = string.Format("-jar updater.jar {0} {1} {2} {3} \"", objArray) + this._Game + "\"";
+                    string arguments = string.Format("-jar updater.jar {0} {1} {2} {3} \"", updaterArguments) + this._Game + "\"";
                     FileStream fileStream = File.Create("updater.jar");
                     FileInfo fileInfo = new FileInfo("updater.jar");
                     fileInfo.Attributes = fileInfo.Attributes | FileAttributes.Hidden;
@@ -1421,12 +1421,12 @@ namespace Launchie
                 }
                 else
                 {
-                    List<object> objList = new List<object>(objArray);
-                    objList.Add(Environment.CurrentDirectory);
-                    objList.Add(this._Game);
-                    string arguments = string.Format("{0} \"{1}\" {2} {3} {4} \"{5}\" {6}", objList.ToArray());
-                    string str = this.GetGameTempPath() + "updater.exe";
-                    FileStream fileStream = File.Create(str);
+                    List<object> argumentList = new List<object>(updaterArguments);
+                    argumentList.Add(Environment.CurrentDirectory);
+                    argumentList.Add(this._Game);
+                    string arguments = string.Format("{0} \"{1}\" {2} {3} {4} \"{5}\" {6}", argumentList.ToArray());
+                    string updaterPath = this.GetGameTempPath() + "updater.exe";
+                    FileStream fileStream = File.Create(updaterPath);
                     Stream manifestResourceStream = Assembly.GetExecutingAssembly().GetManifestResourceStream("updater_win");
                     using (fileStream)
                     using (manifestResourceStream)
@@ -1435,7 +1435,7 @@ namespace Launchie
                     startInfo.Arguments = arguments;
                     startInfo.WindowStyle = ProcessWindowStyle.Hidden;
                     startInfo.WorkingDirectory = Environment.CurrentDirectory;
-                    startInfo.FileName = str;
+                    startInfo.FileName = updaterPath;
                     if (this._ForceAdmin || Environment.CurrentDirectory.Contains("Program Files"))
                         startInfo.Verb = "runas";
                     Process.Start(startInfo);
